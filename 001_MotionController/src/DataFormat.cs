@@ -1,0 +1,10 @@
+namespace MotionController
+{
+	public enum DataFormat
+	{
+		Dec,
+		Hex,
+		Unsigned,
+		Float
+	}
+}

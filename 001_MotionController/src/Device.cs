@@ -1,0 +1,1977 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using Modbus;
+using Modbus.Common;
+using MotionController.firmware;
+using MotionController.parse;
+using MotionController.util;
+using Register_v2;
+using Structure;
+
+namespace MotionController
+{
+	/// <summary>
+	/// Holds coil or discrete-input states one bit per coil, indexed from 0.
+	/// </summary>
+	[Serializable]
+	public class CoilBuffer : DataBuffer
+	{
+		public BitArray dataBuffer;
+
+		public CoilBuffer()
+		{
+		}
+
+		public override int Count
+		{
+			get
+			{
+				return this.dataBuffer.Count;
+			}
+		}
+
+		public static CoilBuffer Create(int count)
+		{
+			CoilBuffer CoilBuffer = new CoilBuffer();
+			CoilBuffer.dataBuffer = new BitArray(count);
+			return CoilBuffer;
+		}
+
+		/// <summary>
+		/// Bit n of the packed source bytes goes to dataBuffer[offset + n]. Ranges that run past
+		/// the buffer are rejected, so the loop always stops on count.
+		/// </summary>
+		public bool SetValues(int offset, int count, byte[] buffers)
+		{
+			if (buffers == null || offset < 0 || count <= 0 || offset + count > this.dataBuffer.Count)
+			{
+				return false;
+			}
+			int num = 0;
+			for (int i = offset; i < this.dataBuffer.Count; i++)
+			{
+				this.dataBuffer[i] = BitArrayUtility.Get(buffers, num);
+				num++;
+				if (num >= count)
+				{
+					return true;
+				}
+			}
+			return true;
+		}
+
+		public bool SetValues(int offset, BitArray buffers)
+		{
+			if (buffers == null || offset < 0 || buffers.Count <= 0 || offset + buffers.Count > this.dataBuffer.Count)
+			{
+				return false;
+			}
+			int num = 0;
+			for (int i = offset; i < this.dataBuffer.Count; i++)
+			{
+				this.dataBuffer[i] = buffers[num];
+				num++;
+				if (num >= buffers.Count)
+				{
+					break;
+				}
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// A caller-supplied array is reused and resized to count, so its old length does not
+		/// survive. A null array is replaced with a new one.
+		/// </summary>
+		public bool GetValues(int offset, int count, ref BitArray buffers)
+		{
+			if (offset < 0 || count <= 0 || offset + count > this.dataBuffer.Count)
+			{
+				return false;
+			}
+			if (buffers == null)
+			{
+				buffers = new BitArray(count);
+			}
+			else
+			{
+				buffers.Length = count;
+			}
+			for (int i = 0; i < count; i++)
+			{
+				buffers[i] = this.dataBuffer[offset + i];
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Packs coils least-significant bit first into ceil(Count/8) bytes. For example, 10 coils
+		/// give 2 bytes, and coil 9 becomes bit 1 of byte 1. An empty buffer still yields one zero
+		/// byte, because (0-1)/8 truncates to 0.
+		/// </summary>
+		public override byte[] toBytes()
+		{
+			int count = this.dataBuffer.Count;
+			byte[] array = new byte[(count - 1) / 8 + 1];
+			int num = 0;
+			for (int i = 0; i < count; i++)
+			{
+				int num2 = i % 8;
+				if (i != 0 && num2 == 0)
+				{
+					num++;
+				}
+				if (this.dataBuffer[i])
+				{
+					array[num] = (byte)(array[num] + (1 << num2));
+				}
+			}
+			return array;
+		}
+	}
+
+	/// <summary>
+	/// The worker's own DoWork handler does nothing. Run attaches MonitorDoWork to a fresh worker.
+	/// </summary>
+	public class CommuWorker : BackgroundWorker
+	{
+		public CommuWorker()
+		{
+			base.WorkerReportsProgress = true;
+			base.WorkerSupportsCancellation = true;
+			base.DoWork += this.OnDoWork;
+		}
+
+		private void OnDoWork(object sender, DoWorkEventArgs e)
+		{
+		}
+	}
+
+	[Serializable]
+	public abstract class DataBuffer
+	{
+		protected DataBuffer()
+		{
+		}
+
+		public abstract byte[] toBytes();
+
+		public abstract int Count { get; }
+	}
+
+	public class FuncDefine
+	{
+		private string sourceName;
+
+		private string defineName;
+
+		public static FuncDefine Create(string source, string def)
+		{
+			return new FuncDefine
+			{
+				sourceName = source,
+				defineName = def
+			};
+		}
+
+		private FuncDefine()
+		{
+		}
+
+		public string SourceName
+		{
+			get
+			{
+				return this.sourceName;
+			}
+		}
+
+		public string DefineName
+		{
+			get
+			{
+				return this.defineName;
+			}
+		}
+	}
+
+	public partial class MotionDevice
+	{
+		public const int byte_bits = 8;
+
+		private Dictionary<RegType, Register> registers;
+
+		private object statusLock;
+
+		public MotionDevice.StatusDelegate _StatusChangedEvent;
+
+		private CommuWorker commuWorker;
+
+		private List<ReadParam> pendingReadParams;
+
+		private List<ReadParam> readParams;
+
+		private List<ShiftReadParam> shiftReadParams;
+
+		private Queue<WriteParam> writeQueue;
+
+		private int readIndex;
+
+		private object registersLock;
+
+		public MotionDevice.ReportMessageEvent ReportMsg;
+
+		private CommuParam commuParam;
+
+		private ICommunicate communicate;
+
+		private WaitEvent waitEvent;
+
+		private bool monitorRunning;
+
+		private object syncRoot;
+
+		private MotionDevice.Status curStatus;
+
+		/// <summary>
+		/// The register map is loaded only when commu is true. Otherwise registers stays null and
+		/// every name or address lookup that reads it will throw.
+		/// </summary>
+		public MotionDevice(string regIniPath, bool commu)
+		{
+			this.statusLock = new object();
+			this.syncRoot = new object();
+			this.registersLock = new object();
+			this.commuWorker = new CommuWorker();
+			this.pendingReadParams = new List<ReadParam>();
+			this.readParams = new List<ReadParam>();
+			this.shiftReadParams = new List<ShiftReadParam>();
+			this.writeQueue = new Queue<WriteParam>();
+			if (commu)
+			{
+				this.InitRegs(regIniPath);
+			}
+		}
+
+		public int StationID
+		{
+			get
+			{
+				return this.communicate.StationAddress;
+			}
+		}
+
+		/// <summary>
+		/// If reading the status throws, it is reset to None rather than passing the exception on.
+		/// </summary>
+		public MotionDevice.Status GetCurStatus()
+		{
+			MotionDevice.Status result;
+			try
+			{
+				Monitor.Enter(this.statusLock);
+				result = this.curStatus;
+			}
+			catch (Exception ex)
+			{
+				this.curStatus = MotionDevice.Status.None;
+				result = MotionDevice.Status.None;
+			}
+			finally
+			{
+				Monitor.Exit(this.statusLock);
+			}
+			return result;
+		}
+
+		public Dictionary<RegType, Register> Regs
+		{
+			get
+			{
+				return this.registers;
+			}
+		}
+
+		public string[] GetRegNames()
+		{
+			List<string> list = new List<string>();
+			foreach (KeyValuePair<RegType, Register> keyValuePair in this.registers)
+			{
+				list.Add(keyValuePair.Value.Name);
+			}
+			return list.ToArray();
+		}
+
+		/// <summary>
+		/// Uses forward slashes and a trailing slash so file names can be appended directly.
+		/// Returns an empty string if the assembly location cannot be resolved.
+		/// </summary>
+		public string ApplicationPath
+		{
+			get
+			{
+				string result;
+				try
+				{
+					result = Path.GetDirectoryName(typeof(MotionDevice).Assembly.Location).Replace('\\', '/') + "/";
+				}
+				catch (Exception ex)
+				{
+					result = "";
+				}
+				return result;
+			}
+		}
+
+		public string FunctionXmlPath
+		{
+			get
+			{
+				return FunctionXMLParse.XmlHome + "功能下载.xml";
+			}
+		}
+
+		public CommuParam CommuPortParam
+		{
+			get
+			{
+				return this.commuParam;
+			}
+			// The new parameters are pushed straight into the link, so ModbusIns must be assigned
+			// before this setter.
+			set
+			{
+				this.commuParam = value;
+				this.communicate.Link.CommuParam = this.commuParam;
+			}
+		}
+
+		public ICommunicate ModbusIns
+		{
+			set
+			{
+				this.communicate = value;
+				this.OnModbusChanged();
+			}
+		}
+
+		public WaitEvent Wait
+		{
+			get
+			{
+				return this.waitEvent;
+			}
+		}
+
+		public PortType PortType
+		{
+			get
+			{
+				return this.CommuPortParam.portType;
+			}
+		}
+
+		public bool IsMonitor
+		{
+			get
+			{
+				return this.commuWorker.IsBusy;
+			}
+		}
+
+		public bool MonitorIsOK
+		{
+			get
+			{
+				return this.monitorRunning;
+			}
+		}
+
+		public bool PortIsOpen
+		{
+			get
+			{
+				return this.communicate.Link.PortIsOpen;
+			}
+		}
+
+		private void AddReadParamCore(ReadParam o)
+		{
+			this.readParams.Add(o);
+		}
+
+		/// <summary>
+		/// Locks on the list object itself. Every other access to readParams has to lock the same
+		/// object for the round-robin index to stay valid.
+		/// </summary>
+		public void AddReadParam(ReadParam param)
+		{
+			Monitor.Enter(this.readParams);
+			this.readParams.Add(param);
+			Monitor.Exit(this.readParams);
+		}
+
+		public void AddReadParam(ReadParam[] readParams)
+		{
+			Monitor.Enter(this.readParams);
+			foreach (ReadParam readParam in readParams)
+			{
+				this.readParams.Add(readParam);
+			}
+			Monitor.Exit(this.readParams);
+		}
+
+		public void AddShiftReadParam(ShiftReadParam shiftReadParam)
+		{
+			Monitor.Enter(this.shiftReadParams);
+			this.shiftReadParams.Add(shiftReadParam);
+			Monitor.Exit(this.shiftReadParams);
+		}
+
+		public void AddShiftReadParam(ShiftReadParam[] shiftReadParams)
+		{
+			Monitor.Enter(this.shiftReadParams);
+			foreach (ShiftReadParam item in shiftReadParams)
+			{
+				this.shiftReadParams.Add(item);
+			}
+			Monitor.Exit(this.shiftReadParams);
+		}
+
+		public void RemoveShiftReadParam(ShiftReadParam shiftReadParam)
+		{
+			Monitor.Enter(this.shiftReadParams);
+			this.shiftReadParams.Remove(shiftReadParam);
+			Monitor.Exit(this.shiftReadParams);
+		}
+
+		public void RemoveShiftReadParam(ShiftReadParam[] shiftReadParams)
+		{
+			Monitor.Enter(this.shiftReadParams);
+			foreach (ShiftReadParam item in shiftReadParams)
+			{
+				this.shiftReadParams.Remove(item);
+			}
+			Monitor.Exit(this.shiftReadParams);
+		}
+
+		private void RemoveReadParamCore(ReadParam o)
+		{
+			this.readParams.Remove(o);
+		}
+
+		public void RemoveReadParam(ReadParam param)
+		{
+			Monitor.Enter(this.readParams);
+			this.readParams.Remove(param);
+			Monitor.Exit(this.readParams);
+		}
+
+		public void RemoveReadParam(ReadParam[] readParams)
+		{
+			Monitor.Enter(this.readParams);
+			foreach (ReadParam readParam in readParams)
+			{
+				this.readParams.Remove(readParam);
+			}
+			Monitor.Exit(this.readParams);
+		}
+
+		public void AddWriteParam(WriteParam param)
+		{
+			Monitor.Enter(this.writeQueue);
+			this.writeQueue.Enqueue(param);
+			Monitor.Exit(this.writeQueue);
+		}
+
+		/// <summary>
+		/// Only queues a one-coil write built from status. The frame is sent later, when
+		/// ProcessWriteQueue or ProcessCycle drains the queue.
+		/// </summary>
+		public bool AsyncWriteBit(RegType regType, int address, int bit, bool status)
+		{
+			CoilBuffer coilBuffer = CoilBuffer.Create(1);
+			coilBuffer.dataBuffer[0] = status;
+			WriteParam item = WriteParam.Create(regType, address, coilBuffer);
+			this.AddWriteParam(item);
+			return true;
+		}
+
+		public void InitRegs(string regIniPath)
+		{
+			Monitor.Enter(this.registersLock);
+			this.registers = this.LoadRegisters(regIniPath);
+			Monitor.Exit(this.registersLock);
+		}
+
+		/// <summary>
+		/// Any parse failure, including an unknown enum name, a missing child node or a RegType
+		/// repeated across blocks, discards the whole map and returns null.
+		/// </summary>
+		private Dictionary<RegType, Register> LoadRegisters(string o)
+		{
+			Dictionary<RegType, Register> dictionary = null;
+			try
+			{
+				dictionary = new Dictionary<RegType, Register>();
+				XmlDocument xmlDocument = new XmlDocument();
+				// With no resolver, loading the file cannot fetch external entities or DTDs.
+				xmlDocument.XmlResolver = null;
+				xmlDocument.Schemas.Add(FuncXMLSchema.GetSchema(FuncXMLSchema.SchemaType.RegisterDefine));
+				xmlDocument.Load(o);
+				XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName("Block");
+				foreach (object obj in elementsByTagName)
+				{
+					XmlNode xmlNode = (XmlNode)obj;
+					EnumRegType enumRegType = (EnumRegType)Enum.Parse(typeof(EnumRegType), xmlNode.SelectSingleNode("RegType").InnerText);
+					RegType key = (RegType)enumRegType;
+					string innerText = xmlNode.SelectSingleNode("Name").InnerText;
+					RegType regType = (RegType)(EnumRegType)Enum.Parse(typeof(EnumRegType), xmlNode.SelectSingleNode("RegType").InnerText);
+					DataType dataType = (DataType)(EnumDataType)Enum.Parse(typeof(EnumDataType), xmlNode.SelectSingleNode("DataType").InnerText);
+					RegFormat regFormat = (RegFormat)(EnumRegFormat)Enum.Parse(typeof(EnumRegFormat), xmlNode.SelectSingleNode("RegFormat").InnerText);
+					List<RegisterSeg> list = new List<RegisterSeg>();
+					XmlNodeList xmlNodeList = xmlNode.SelectSingleNode("RegisterSegs").SelectNodes("RegisterSeg");
+					foreach (object obj2 in xmlNodeList)
+					{
+						XmlNode xmlNode2 = (XmlNode)obj2;
+						// Only Offset is parsed as hex here. The other segment fields go to
+						// RegisterSeg.Create as raw text.
+						RegisterSeg item = RegisterSeg.Create(xmlNode2.SelectSingleNode("Address").InnerText, xmlNode2.SelectSingleNode("Length").InnerText, xmlNode2.SelectSingleNode("RegFormatAddress").InnerText, this.ParseHex(xmlNode2.SelectSingleNode("Offset").InnerText), xmlNode2.SelectSingleNode("DataName").InnerText);
+						list.Add(item);
+					}
+					Register value = Register.Create(innerText, regType, dataType, regFormat, list.ToArray());
+					dictionary.Add(key, value);
+				}
+			}
+			catch (Exception ex)
+			{
+				dictionary = null;
+			}
+			return dictionary;
+		}
+
+		public bool AsyncWriteReg(RegType regType, int address, int num, uint v)
+		{
+			WriteParam param = WriteParam.CreateFormatWriteRegs(regType, address, num, v);
+			this.AddWriteParam(param);
+			return true;
+		}
+
+		/// <summary>
+		/// The device is contacted only when some read, shift read or write is still pending. With
+		/// nothing queued, this reports success without any bus traffic.
+		/// </summary>
+		public bool PowerOnStop()
+		{
+			Monitor.Enter(this.pendingReadParams);
+			bool flag = false;
+			bool result;
+			try
+			{
+				if (this.pendingReadParams.Count > 0)
+				{
+					flag = true;
+				}
+			}
+			finally
+			{
+				Monitor.Exit(this.pendingReadParams);
+			}
+			if (this.readParams.Count > 0)
+			{
+				flag = true;
+			}
+			if (this.shiftReadParams.Count > 0)
+			{
+				flag = true;
+			}
+			if (this.writeQueue.Count > 0)
+			{
+				flag = true;
+			}
+			if (flag)
+			{
+				result = this.communicate.StopWhenPowerOn();
+			}
+			else
+			{
+				result = true;
+			}
+			return result;
+		}
+
+		public bool SetCommuReadTimeOut(int timeOut)
+		{
+			if (this.communicate.Link is SerialPortLink)
+			{
+				(this.communicate.Link as SerialPortLink).ReadTimeout = timeOut;
+				return true;
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Falls back to 200 when the link is neither a serial nor a TCP client link.
+		/// </summary>
+		public int GetCommuReadTimeOut()
+		{
+			int result = 200;
+			if (this.communicate.Link is SerialPortLink)
+			{
+				result = (this.communicate.Link as SerialPortLink).ReadTimeout;
+			}
+			else if (this.communicate.Link is TCPIP_Client)
+			{
+				result = (this.communicate.Link as TCPIP_Client).ReadTimeout;
+			}
+			return result;
+		}
+
+		public bool OpenPort()
+		{
+			if (this.communicate.Open())
+			{
+				this.OnPortOpened();
+				return true;
+			}
+			return false;
+		}
+
+		private bool OnModbusChanged()
+		{
+			return true;
+		}
+
+		private bool ResetMonitor()
+		{
+			return false;
+		}
+
+		/// <summary>
+		/// The monitor is stopped and given short pauses before the port is closed, so the worker
+		/// is not mid-frame on a closed link.
+		/// </summary>
+		public void CloseLinkPort()
+		{
+			if (this.IsMonitor)
+			{
+				this.Stop();
+				Thread.Sleep(50);
+				this.ResetMonitor();
+				Thread.Sleep(50);
+			}
+			this.communicate.Close();
+		}
+
+		public bool StartMotion()
+		{
+			this.StartMotionCore();
+			return true;
+		}
+
+		public bool StopMotion()
+		{
+			return true;
+		}
+
+		/// <summary>
+		/// Gives the response payload size in bytes. Coils are packed 8 to a byte and rounded up,
+		/// and registers take 2 bytes each. For example, 10 coils give 2 bytes and 10 registers
+		/// give 20 bytes.
+		/// </summary>
+		private int CalcDataLength(ReadParam o)
+		{
+			int result = 0;
+			if (o.RegType == RegType.Coil || o.RegType == RegType.Input)
+			{
+				result = o.Count / 8;
+				if (o.Count % 8 > 0)
+				{
+					result++;
+				}
+			}
+			else
+			{
+				result = o.Count * 2;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Same byte count as CalcDataLength; address does not affect the result.
+		/// </summary>
+		public int CalBitLength(RegType regType, int address, int count)
+		{
+			int result = 0;
+			if (regType == RegType.Coil || regType == RegType.Input)
+			{
+				result = count / 8;
+				if (count % 8 > 0)
+				{
+					result++;
+				}
+			}
+			else
+			{
+				result = count * 2;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Holds the lock on the list for the whole batch. Exceptions are swallowed and reported as
+		/// success; only a failed ProcessCycle returns false.
+		/// </summary>
+		private bool ReadParamsBatch(List<ReadParam> o)
+		{
+			bool result;
+			try
+			{
+				Monitor.Enter(o);
+				int num = o.Count * 4;
+				int num2 = 0;
+				while (num2 + num < o.Count)
+				{
+					this.ProcessWriteQueue();
+					Thread.Sleep(50);
+					int num3 = 0;
+					while (num3 < num && num2 + num3 < o.Count)
+					{
+						this.ReadNextParam();
+						Thread.Sleep(50);
+						if (!this.ProcessCycle())
+						{
+							result = false;
+							return result;
+						}
+						if (num3 + this.CalcDataLength(o[num2 + num3]) > 250)
+						{
+							break;
+						}
+						using (List<ReadParam>.Enumerator enumerator = (from a in o
+						where a.FuncCode == o[num2 + num3].FuncCode && a.RegType == o[num2 + num3].RegType && a.Offset == o[num2 + num3].Offset && a.Count == o[num2 + num3].Count
+						select a).ToList<ReadParam>().GetEnumerator())
+						{
+							if (enumerator.MoveNext())
+							{
+								ReadParam current = enumerator.Current;
+								bool flag = false;
+								if (o.IndexOf(current) > num2 + num3)
+								{
+									flag = true;
+								}
+								if (!flag)
+								{
+									break;
+								}
+							}
+						}
+						Thread.Sleep(20);
+						num3++;
+					}
+					Thread.Sleep(50);
+					num2 += num;
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				Monitor.Exit(o);
+			}
+			result = true;
+			return result;
+		}
+
+		/// <summary>
+		/// Visits readParams round-robin. readIndex wraps to 0 after the last entry, so consecutive
+		/// calls walk the list cyclically.
+		/// </summary>
+		private bool ReadNextParam()
+		{
+			if (this.readParams.Count == 0)
+			{
+				return false;
+			}
+			int num = 0;
+			ReadParam readParam = null;
+			lock (this.readParams)
+			{
+				readParam = this.readParams[this.readIndex];
+				this.readIndex++;
+				if (this.readIndex >= this.readParams.Count)
+				{
+					this.readIndex = 0;
+				}
+			}
+			Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Success;
+			int num2 = 0;
+			// Up to 5 attempts. After 4 consecutive failures (num reaches 4), the next pass marks
+			// the device offline and clears every read and write queue.
+			while (num2 < 5)
+			{
+				if (readParam.FuncCode == ModbusFuncCode.Read01)
+				{
+					CoilBuffer coilBuffer = CoilBuffer.Create(readParam.Count);
+					modbusResult = this.communicate.Read01(coilBuffer, readParam.Offset, readParam.Count);
+				}
+				else if (readParam.FuncCode == ModbusFuncCode.Read02)
+				{
+					CoilBuffer coilBuffer2 = CoilBuffer.Create(readParam.Count);
+					modbusResult = this.communicate.Read02Ex(coilBuffer2, readParam.Offset, readParam.Count);
+				}
+				else if (readParam.FuncCode == ModbusFuncCode.Read03)
+				{
+					RegBuffer regBuffer = RegBuffer.Create(readParam.Count);
+					modbusResult = this.communicate.Read03(regBuffer, readParam.Offset, readParam.Count);
+				}
+				else if (readParam.FuncCode == ModbusFuncCode.Read04)
+				{
+					RegBuffer regBuffer2 = RegBuffer.Create(readParam.Count);
+					modbusResult = this.communicate.Read04Ex(regBuffer2, readParam.Offset, readParam.Count);
+				}
+				// Run is set and reported only on a transition into Run, not on every successful
+				// read.
+				if (Modbus.ModbusResult.Success == modbusResult)
+				{
+					if (MotionDevice.Status.Run.Equals(this.curStatus))
+					{
+						break;
+					}
+					this.SetStatus(MotionDevice.Status.Run);
+					break;
+				}
+				else if (num == 4)
+				{
+					if (MotionDevice.Status.OffLine.Equals(this.curStatus))
+					{
+						break;
+					}
+					this.SetStatus(MotionDevice.Status.OffLine);
+					this.ProcessCycle();
+					lock (this.readParams)
+					{
+						this.readParams.Clear();
+					}
+					lock (this.pendingReadParams)
+					{
+						this.pendingReadParams.Clear();
+					}
+					lock (this.shiftReadParams)
+					{
+						this.shiftReadParams.Clear();
+					}
+					lock (this.writeQueue)
+					{
+						this.writeQueue.Clear();
+					}
+					break;
+				}
+				else
+				{
+					num++;
+					num2++;
+				}
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Monitor is re-entrant, so the nested lock on writeQueue inside the loop does not
+		/// deadlock.
+		/// </summary>
+		private bool ProcessWriteQueue()
+		{
+			Monitor.Enter(this.writeQueue);
+			if (this.writeQueue.Count > 0)
+			{
+				while (this.writeQueue.Count > 0)
+				{
+					Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Success;
+					WriteParam writeParam = this.writeQueue.Dequeue();
+					if (writeParam.WriteFunc == ModbusFuncCode.Write05 && writeParam.Datas is CoilBuffer)
+					{
+						bool b = (writeParam.Datas as CoilBuffer).dataBuffer[0];
+						// BitConverter.GetBytes(bool) yields a single byte of 1 or 0.
+						modbusResult = this.communicate.Write05(writeParam.Offset, BitConverter.GetBytes(b)[0]);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write0F && writeParam.Datas is CoilBuffer)
+					{
+						CoilBuffer coilBuffer = writeParam.Datas as CoilBuffer;
+						byte[] array2 = new byte[coilBuffer.Count];
+						coilBuffer.dataBuffer.CopyTo(array2, 0);
+						modbusResult = this.communicate.Write0F(writeParam.Offset, array2);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write06 && writeParam.Datas is RegBuffer)
+					{
+						ushort v = (writeParam.Datas as RegBuffer).dataBuffer[0];
+						modbusResult = this.communicate.Write06(writeParam.Offset, v);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write10 && writeParam.Datas is RegBuffer)
+					{
+						ushort[] datas = (writeParam.Datas as RegBuffer).dataBuffer;
+						modbusResult = this.communicate.Write10(writeParam.Offset, datas);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write10 && writeParam.Datas is CoilBuffer)
+					{
+						CoilBuffer coilBuffer2 = writeParam.Datas as CoilBuffer;
+						byte[] array3 = new byte[coilBuffer2.Count];
+						coilBuffer2.dataBuffer.CopyTo(array3, 0);
+						modbusResult = this.communicate.Write0F(writeParam.Offset, array3);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write0DEx && writeParam.Datas is CoilBuffer)
+					{
+						// 0xFF00 and 0x0000 are the standard Modbus encodings for coil ON and OFF.
+						ushort v2 = (writeParam.Datas as CoilBuffer).dataBuffer[0] ? (ushort)0xFF00 : (ushort)0;
+						modbusResult = this.communicate.Write0D(writeParam.Offset, v2);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write11 && writeParam.Datas is RegBuffer)
+					{
+						RegBuffer regBuffer = writeParam.Datas as RegBuffer;
+						modbusResult = this.communicate.Write11(writeParam.Offset, regBuffer.dataBuffer.Length, regBuffer.dataBuffer);
+					}
+					// A single failed write drops all pending reads, shift reads and writes.
+					// Queued work is not retried against a device that stopped answering.
+					if (Modbus.ModbusResult.Success != modbusResult)
+					{
+						this.ProcessCycle();
+						lock (this.readParams)
+						{
+							this.readParams.Clear();
+						}
+						lock (this.pendingReadParams)
+						{
+							this.pendingReadParams.Clear();
+						}
+						lock (this.shiftReadParams)
+						{
+							this.shiftReadParams.Clear();
+						}
+						lock (this.writeQueue)
+						{
+							this.writeQueue.Clear();
+						}
+						break;
+					}
+				}
+			}
+			Monitor.Exit(this.writeQueue);
+			int num = 0;
+			// Shift reads are re-armed before each read pass by clearing their action flags.
+			foreach (ShiftReadParam shiftReadParam in this.shiftReadParams)
+			{
+				shiftReadParam.ActionFlag = false;
+			}
+			while (num < 1)
+			{
+				if (!this.ReadParamsBatch(this.readParams))
+				{
+					return false;
+				}
+				num++;
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Unlike ProcessWriteQueue, a failed write here only sets Stop and keeps draining the
+		/// queue. Stop is deliberately not reported through ReportMsg.
+		/// </summary>
+		private bool ProcessCycle()
+		{
+			Monitor.Enter(this.writeQueue);
+			if (this.writeQueue.Count > 0)
+			{
+				while (this.writeQueue.Count > 0)
+				{
+					Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Success;
+					WriteParam writeParam = this.writeQueue.Dequeue();
+					if (writeParam.WriteFunc == ModbusFuncCode.Write05 && writeParam.Datas is CoilBuffer)
+					{
+						bool b = (writeParam.Datas as CoilBuffer).dataBuffer[0];
+						modbusResult = this.communicate.Write05(writeParam.Offset, BitConverter.GetBytes(b)[0]);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write0F && writeParam.Datas is CoilBuffer)
+					{
+						CoilBuffer coilBuffer = writeParam.Datas as CoilBuffer;
+						byte[] array2 = new byte[coilBuffer.Count];
+						coilBuffer.dataBuffer.CopyTo(array2, 0);
+						modbusResult = this.communicate.Write0F(writeParam.Offset, array2);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write06 && writeParam.Datas is RegBuffer)
+					{
+						ushort v = (writeParam.Datas as RegBuffer).dataBuffer[0];
+						modbusResult = this.communicate.Write06(writeParam.Offset, v);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write10 && writeParam.Datas is RegBuffer)
+					{
+						ushort[] datas = (writeParam.Datas as RegBuffer).dataBuffer;
+						modbusResult = this.communicate.Write10(writeParam.Offset, datas);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write10 && writeParam.Datas is CoilBuffer)
+					{
+						CoilBuffer coilBuffer2 = writeParam.Datas as CoilBuffer;
+						byte[] array3 = new byte[coilBuffer2.Count];
+						coilBuffer2.dataBuffer.CopyTo(array3, 0);
+						modbusResult = this.communicate.Write0F(writeParam.Offset, array3);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write0DEx && writeParam.Datas is CoilBuffer)
+					{
+						ushort v2 = (writeParam.Datas as CoilBuffer).dataBuffer[0] ? (ushort)0xFF00 : (ushort)0;
+						modbusResult = this.communicate.Write0D(writeParam.Offset, v2);
+					}
+					else if (writeParam.WriteFunc == ModbusFuncCode.Write11 && writeParam.Datas is RegBuffer)
+					{
+						RegBuffer regBuffer = writeParam.Datas as RegBuffer;
+						modbusResult = this.communicate.Write11(writeParam.Offset, regBuffer.dataBuffer.Length, regBuffer.dataBuffer);
+					}
+					if (Modbus.ModbusResult.Success != modbusResult)
+					{
+						MotionDevice.Status status = MotionDevice.Status.Stop;
+						bool result;
+						try
+						{
+							Monitor.Enter(this.statusLock);
+							this.curStatus = status;
+							if (!MotionDevice.Status.Stop.Equals(this.curStatus))
+							{
+								this.ReportMsg(this.curStatus);
+							}
+						}
+						catch (Exception ex)
+						{
+							this.curStatus = MotionDevice.Status.None;
+							result = false;
+							return result;
+						}
+						finally
+						{
+							Monitor.Exit(this.statusLock);
+						}
+					}
+				}
+			}
+			Monitor.Exit(this.writeQueue);
+			int num = 0;
+			foreach (ShiftReadParam shiftReadParam in this.shiftReadParams)
+			{
+				shiftReadParam.ActionFlag = false;
+			}
+			while (num < 1)
+			{
+				if (!this.ReadParamsBatch(this.readParams))
+				{
+					return false;
+				}
+				num++;
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Polls once a second until cancellation or Stop status. monitorRunning is cleared on exit
+		/// so Run can start a new worker.
+		/// </summary>
+		private void MonitorDoWork(object o, DoWorkEventArgs u)
+		{
+			if (o is CommuWorker)
+			{
+				while (!(o as CommuWorker).CancellationPending)
+				{
+					MotionDevice.Status status = this.GetCurStatus();
+					if (MotionDevice.Status.Stop.Equals(status))
+					{
+						break;
+					}
+					if (!this.ProcessCycle())
+					{
+						status = MotionDevice.Status.Stop;
+						try
+						{
+							Monitor.Enter(this.statusLock);
+							this.curStatus = status;
+							if (!MotionDevice.Status.Stop.Equals(this.curStatus))
+							{
+								this.ReportMsg(this.curStatus);
+							}
+						}
+						catch (Exception ex)
+						{
+							this.curStatus = MotionDevice.Status.None;
+						}
+						finally
+						{
+							Monitor.Exit(this.statusLock);
+						}
+					}
+					Thread.Sleep(1000);
+				}
+				this.monitorRunning = false;
+			}
+		}
+
+		public bool DialIsStopStatus()
+		{
+			return true;
+		}
+
+		/// <summary>
+		/// The link is reopened with the current parameters on every call. The monitor starts only
+		/// from None (which is first changed to Stop) or Run; Stop and OffLine are refused.
+		/// </summary>
+		public bool Run()
+		{
+			this.communicate.Link.CommuParam = this.CommuPortParam;
+			this.communicate.Link.PortOpen();
+			if (this.monitorRunning)
+			{
+				return true;
+			}
+			Monitor.Enter(this.statusLock);
+			MotionDevice.Status status = this.curStatus;
+			if (MotionDevice.Status.None.Equals(status))
+			{
+				this.curStatus = MotionDevice.Status.Stop;
+				Monitor.Exit(this.statusLock);
+			}
+			else
+			{
+				if (!MotionDevice.Status.Run.Equals(status))
+				{
+					Monitor.Exit(this.statusLock);
+					return false;
+				}
+				Monitor.Exit(this.statusLock);
+			}
+			this.monitorRunning = true;
+			// A new worker is created each time because a BackgroundWorker that has finished
+			// cannot be reused with a different handler chain.
+			this.commuWorker = new CommuWorker();
+			this.commuWorker.DoWork += this.MonitorDoWork;
+			Thread.Sleep(500);
+			this.commuWorker.RunWorkerAsync();
+			return true;
+		}
+
+		/// <summary>
+		/// Blocks the caller until the worker has actually exited, polling every millisecond.
+		/// </summary>
+		public bool Stop()
+		{
+			if (this.monitorRunning)
+			{
+				this.monitorRunning = false;
+				if (this.commuWorker != null && this.commuWorker.IsBusy)
+				{
+					this.commuWorker.CancelAsync();
+					while (this.commuWorker.IsBusy)
+					{
+						Thread.Sleep(1);
+					}
+				}
+				return true;
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Stop is never reported. If ReportMsg is unassigned or throws, the exception is caught
+		/// and the status falls back to None.
+		/// </summary>
+		private bool SetStatus(MotionDevice.Status o)
+		{
+			try
+			{
+				Monitor.Enter(this.statusLock);
+				this.curStatus = o;
+				if (!MotionDevice.Status.Stop.Equals(this.curStatus))
+				{
+					this.ReportMsg(this.curStatus);
+				}
+			}
+			catch (Exception ex)
+			{
+				this.curStatus = MotionDevice.Status.None;
+				return false;
+			}
+			finally
+			{
+				Monitor.Exit(this.statusLock);
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Returns -1 for a negative address, an unknown register type, or an address outside every
+		/// segment.
+		/// </summary>
+		public int Address2Offset(RegType regType, int add)
+		{
+			if (add < 0)
+			{
+				return -1;
+			}
+			int result = -1;
+			Monitor.Enter(this.registersLock);
+			if (!this.registers.ContainsKey(regType))
+			{
+				Monitor.Exit(this.registersLock);
+				return result;
+			}
+			Register register = this.registers[regType];
+			Monitor.Exit(this.registersLock);
+			result = register.GetRegAddressOffset(add);
+			return result;
+		}
+
+		/// <summary>
+		/// Inverse of Address2Offset. If the register lock cannot be taken immediately, this gives
+		/// -1 instead of waiting.
+		/// </summary>
+		public int Offset2Address(RegType regType, int offset)
+		{
+			if (offset < 0)
+			{
+				return -1;
+			}
+			int num = offset;
+			while (num >= 0 && Monitor.TryEnter(this.registersLock))
+			{
+				num--;
+				Register register = this.registers[regType];
+				Monitor.Exit(this.registersLock);
+				RegisterSeg[] regSegs = register.RegSegs;
+				foreach (RegisterSeg registerSeg in regSegs)
+				{
+					if (offset >= registerSeg.Offset && offset < registerSeg.Offset + registerSeg.Length)
+					{
+						return registerSeg.Address + offset - registerSeg.Offset;
+					}
+				}
+			}
+			return -1;
+		}
+
+		/// <summary>
+		/// Each offset step advances the bus address by 2.
+		/// </summary>
+		public int IncAdd(RegType reg, int add, int offset)
+		{
+			if (add < 0)
+			{
+				return -1;
+			}
+			Register register = null;
+			Monitor.Enter(this.registersLock);
+			if (this.registers.ContainsKey(reg))
+			{
+				register = this.registers[reg];
+				Monitor.Exit(this.registersLock);
+				return register.GetModbusAddress(add) + offset * 2;
+			}
+			Monitor.Exit(this.registersLock);
+			return -1;
+		}
+
+		/// <summary>
+		/// Accepts hex with or without a lowercase "0x" prefix; for example, "0x1A" and "1A" both
+		/// give 26. Invalid text throws, which LoadRegisters turns into a null map.
+		/// </summary>
+		private int ParseHex(string a)
+		{
+			if (a.StartsWith("0x"))
+			{
+				a = a.Substring(2);
+			}
+			return int.Parse(a, NumberStyles.HexNumber);
+		}
+
+		/// <summary>
+		/// UniqueID combines station and the first returned byte as station*256 + byte. For
+		/// example, station 3 and byte 0x10 give 784.
+		/// </summary>
+		public ModbusResult ReadID()
+		{
+			byte[] array = new byte[2];
+			ModbusResult result;
+			if (ModbusResult.Success == (result = this.communicate.MEI219ReadID(array)))
+			{
+				this.communicate.UniqueID = this.communicate.StationAddress * 256 + array[0];
+			}
+			return result;
+		}
+
+		public ModbusResult WriteOem(string oem, int oemLen)
+		{
+			return this.communicate.WriteUniqueId(oem);
+		}
+
+		public int AnalyseNum(string name)
+		{
+			return 0;
+		}
+
+		/// <summary>
+		/// Returns Label when no register has this name; if several match, the last one wins.
+		/// </summary>
+		public RegType String2Reg(string regname)
+		{
+			RegType result = RegType.Label;
+			Monitor.Enter(this.registersLock);
+			foreach (KeyValuePair<RegType, Register> keyValuePair in (from o in this.registers
+			where o.Value.Name.Equals(regname)
+			select o).ToList<KeyValuePair<RegType, Register>>())
+			{
+				result = keyValuePair.Key;
+			}
+			Monitor.Exit(this.registersLock);
+			return result;
+		}
+
+		/// <summary>
+		/// Produces "&lt;Name&gt;_XXXX" with a 4-digit upper-case hex address. The format address
+		/// replaces add only when it is positive. Unknown types fall back to the enum name.
+		/// </summary>
+		public string RegFormatString(RegType regType, int add)
+		{
+			Monitor.Enter(this.registersLock);
+			if (this.registers.ContainsKey(regType))
+			{
+				Register register = this.registers[regType];
+				int num = register.GetRegFormatAddress(add);
+				if (num > 0)
+				{
+					add = num;
+				}
+				Monitor.Exit(this.registersLock);
+				return register.Name + "_" + add.ToString("X4");
+			}
+			Monitor.Exit(this.registersLock);
+			return regType.ToString("G") + "_" + add.ToString("X4");
+		}
+
+		/// <summary>
+		/// Splits at the last underscore, so names that contain underscores still parse. Returns
+		/// true once the hex suffix parses, even if no register name matches and regType stays
+		/// Label.
+		/// </summary>
+		public bool Analyse(string name, out RegType regType, out int address)
+		{
+			regType = RegType.Label;
+			address = -1;
+			if (string.IsNullOrEmpty(name))
+			{
+				return false;
+			}
+			if (!name.Contains("_"))
+			{
+				return false;
+			}
+			int num = name.LastIndexOf("_");
+			string text = name.Substring(0, num);
+			string text2 = name.Substring(num + 1);
+			if (!int.TryParse(text2, NumberStyles.HexNumber, null, out address))
+			{
+				return false;
+			}
+			Monitor.Enter(this.registersLock);
+			foreach (KeyValuePair<RegType, Register> keyValuePair in (from a in this.registers
+			where a.Value.Name.Equals(text)
+			select a).ToList<KeyValuePair<RegType, Register>>())
+			{
+				regType = keyValuePair.Key;
+			}
+			Monitor.Exit(this.registersLock);
+			return true;
+		}
+
+		public int GetModbusAddress(RegType reg, int offset)
+		{
+			if (offset < 0)
+			{
+				return -1;
+			}
+			Register register = null;
+			Monitor.Enter(this.registersLock);
+			if (this.registers.ContainsKey(reg))
+			{
+				register = this.registers[reg];
+				Monitor.Exit(this.registersLock);
+				int result = register.GetModbusAddress(offset);
+				// Coil and discrete-input addresses are shifted up by one relative to the segment
+				// mapping.
+				if (reg == RegType.Coil || reg == RegType.DiscreteInput)
+				{
+					result++;
+				}
+				return result;
+			}
+			Monitor.Exit(this.registersLock);
+			return -1;
+		}
+
+		public ModbusResult ReadUniqueID(ref byte[] id)
+		{
+			byte[] array = new byte[2];
+			ModbusResult result;
+			if (ModbusResult.Success == (result = this.communicate.MEI219ReadID(array)))
+			{
+				this.communicate.UniqueID = this.communicate.StationAddress * 256 + array[0];
+			}
+			return result;
+		}
+
+		public ModbusResult ReadMacID(ref byte[] mac)
+		{
+			return this.communicate.ReadMacId(ref mac);
+		}
+
+		public ModbusResult ReadCoil(int stationID, RegType reg, int offset, ref byte coil)
+		{
+			return this.communicate.Read01(stationID, offset, 1, ref coil);
+		}
+
+		/// <summary>
+		/// Reads from the start of the containing byte so the reply is byte-aligned. For example,
+		/// offset 10 and 5 coils give num=2, a read of 7 coils from 8, and a 1-byte buffer.
+		/// </summary>
+		public ModbusResult ReadCoils(int stationID, RegType reg, int offset, int coilCount, ref byte[] coils)
+		{
+			int num = offset % 8;
+			int num2 = num + coilCount;
+			byte[] array;
+			if (num2 % 8 > 0)
+			{
+				array = new byte[num2 / 8 + 1];
+			}
+			else
+			{
+				array = new byte[num2 / 8];
+			}
+			ModbusResult result = this.communicate.Read01(stationID, offset - num, num2, ref array);
+			if (ModbusResult.Success == result)
+			{
+				Array.Copy(array, num / 8, coils, 0, array.Length - num / 8);
+				BitArray w = new BitArray(array[array.Length - 1]);
+				w.Length = num2 % 8;
+				int num3 = num + (array.Length - num / 8 - 1) * 8;
+				for (int i = 0; i < w.Length; i++)
+				{
+					BitArrayUtility.Set(ref coils, num3 + i, w[i]);
+				}
+			}
+			return result;
+		}
+
+		public ModbusResult ReadCoils(int stationID, RegType reg, int offset, int coilCount, ref BitArray coils)
+		{
+			int num = offset % 8;
+			int num2 = num + coilCount;
+			byte[] array;
+			if (num2 % 8 > 0)
+			{
+				array = new byte[num2 / 8 + 1];
+			}
+			else
+			{
+				array = new byte[num2 / 8];
+			}
+			ModbusResult result = this.communicate.Read01(stationID, offset - num, num2, ref array);
+			if (ModbusResult.Success == result)
+			{
+				BitArray readBits = new BitArray(array);
+				for (int j = 0; j < readBits.Length && j < coils.Length; j++)
+				{
+					coils[j] = readBits[j];
+				}
+				BitArray w = new BitArray(array[array.Length - 1]);
+				w.Length = num2 % 8;
+				int length = num + (array.Length - num / 8 - 1) * 8;
+				for (int i = 0; i < w.Length; i++)
+				{
+					coils.Set(length + i, w[i]);
+				}
+			}
+			return result;
+		}
+
+		public ModbusResult ReadReg(int stationID, RegType reg, int offset, ref uint dwValue)
+		{
+			return this.communicate.Read03(stationID, offset, 2, ref dwValue);
+		}
+
+		public ModbusResult ReadReg(int stationID, RegType reg, int offset, ref ushort word)
+		{
+			return this.communicate.Read03(stationID, offset, 1, ref word);
+		}
+
+		public ModbusResult ReadRegs(int stationID, RegType reg, int offset, ref ushort[] regBuffer)
+		{
+			return this.communicate.Read03(stationID, offset, regBuffer.Length, ref regBuffer);
+		}
+
+		public ModbusResult ReadFile(int stationID, MODBUS_FILE_TYPE FileID, ref byte[] FileBuf, ReportProgressDelegate report = null, bool encrypt = true)
+		{
+			return this.communicate.ReadFileRecord(stationID, 0, FileID, ref FileBuf, report, encrypt);
+		}
+
+		/// <summary>
+		/// Read-modify-write: the whole aligned byte range is read first, so coils that share the
+		/// first or last byte keep their current state when the block is written back.
+		/// </summary>
+		public ModbusResult WriteCoils(int stationID, RegType reg, int offset, int num, BitArray coils)
+		{
+			int num2 = offset % 8;
+			int num3 = num2 + num;
+			byte[] array;
+			if (num3 % 8 > 0)
+			{
+				array = new byte[num3 / 8 + 1];
+			}
+			else
+			{
+				array = new byte[num3 / 8];
+			}
+			this.communicate.Read01(stationID, offset - num2, num3, ref array);
+			BitArray w = new BitArray(array);
+			for (int i = 0; i < num; i++)
+			{
+				w.Set(num2 + i, coils[i]);
+			}
+			byte[] array2 = new byte[(w.Count + 7) / 8];
+			w.CopyTo(array2, 0);
+			return this.communicate.Write0F(stationID, offset - num2, num3, array2);
+		}
+
+		public ModbusResult WriteCoils(int stationID, RegType reg, int offset, int coilNum, byte[] coils)
+		{
+			return this.communicate.Write0F(stationID, offset, coilNum, coils);
+		}
+
+		/// <summary>
+		/// The value is widened to int, so four little-endian bytes are passed; the register value
+		/// sits in the first two.
+		/// </summary>
+		public ModbusResult WriteReg(int stationID, RegType reg, int offset, ushort regValue)
+		{
+			return this.communicate.Write06(stationID, offset, BitConverter.GetBytes((int)regValue));
+		}
+
+		/// <summary>
+		/// The count must match the data length exactly, or nothing is sent.
+		/// </summary>
+		public ModbusResult WriteRegs(int stationID, RegType reg, int offset, int regNums, ushort[] regDatas)
+		{
+			if (regDatas.Length != regNums)
+			{
+				return ModbusResult.Failed;
+			}
+			return this.communicate.Write10(stationID, offset, regNums, regDatas);
+		}
+
+		public ModbusResult WriteFile(int stationID, MODBUS_FILE_TYPE FileNum, byte[] FileBuf, ReportProgressDelegate report, bool encrypt = true)
+		{
+			if (FileBuf == null)
+			{
+				return ModbusResult.Failed;
+			}
+			// The image must be exactly GetFileSize words, at 2 bytes per word, or nothing is
+			// sent.
+			if (FileBuf.Length != CFirmware.GetFileSize(FileNum) * 2)
+			{
+				return ModbusResult.Failed;
+			}
+			return this.communicate.WriteFileRecord(stationID, 0, FileNum, FileBuf, report, encrypt, 0);
+		}
+
+		public void AsynReadData(RegType regType, int offset, int count, ref BitArray bits)
+		{
+			if (regType == RegType.Coil)
+			{
+				CoilBuffer coilBuffer = CoilBuffer.Create(count);
+				this.communicate.Read01(coilBuffer, offset, count);
+				coilBuffer.GetValues(0, count, ref bits);
+				return;
+			}
+			if (regType == RegType.Input)
+			{
+				CoilBuffer coilBuffer2 = CoilBuffer.Create(count);
+				this.communicate.Read02Ex(coilBuffer2, offset, count);
+				coilBuffer2.GetValues(0, count, ref bits);
+			}
+		}
+
+		/// <summary>
+		/// For input registers, words are copied only on a successful read. For holding registers,
+		/// the buffer is copied whatever the result.
+		/// </summary>
+		public void AsynReadData(RegType regType, int offset, int count, ref ushort[] words)
+		{
+			if (regType == RegType.Register)
+			{
+				RegBuffer regBuffer = RegBuffer.Create(count);
+				this.communicate.Read03(regBuffer, offset, count);
+				regBuffer.GetValues(0, count, ref words);
+				return;
+			}
+			if (regType == RegType.InputRegister)
+			{
+				RegBuffer regBuffer2 = RegBuffer.Create(count);
+				ModbusResult modbusResult = this.communicate.Read04Ex(regBuffer2, offset, count);
+				if (ModbusResult.Success == modbusResult)
+				{
+					regBuffer2.GetValues(0, count, ref words);
+				}
+			}
+		}
+
+		public ModbusResult SetEncryptKey()
+		{
+			return this.communicate.SetEncryptKey();
+		}
+
+		/// <summary>
+		/// Returns 0 when the read fails. The key is assembled from the two bytes in host byte
+		/// order.
+		/// </summary>
+		public ushort GetEncryptKey()
+		{
+			byte[] array = new byte[2];
+			ModbusResult modbusResult = this.communicate.ReadEncryptKey(ref array);
+			ushort result;
+			if (modbusResult == ModbusResult.Success)
+			{
+				result = BitConverter.ToUInt16(array, 0);
+			}
+			else
+			{
+				result = 0;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// None is the initial state before Run. OffLine is entered after repeated read failures.
+		/// </summary>
+		public enum Status : ushort
+		{
+			None,
+			Stop,
+			Run,
+			OffLine
+		}
+	}
+
+	[Serializable]
+	public class RegBuffer : DataBuffer
+	{
+		public ushort[] dataBuffer;
+
+		public RegBuffer()
+		{
+		}
+
+		public override int Count
+		{
+			get
+			{
+				return this.dataBuffer.Length;
+			}
+		}
+
+		public static RegBuffer Create(int count)
+		{
+			RegBuffer regBuffer = new RegBuffer();
+			regBuffer.dataBuffer = new ushort[count];
+			return regBuffer;
+		}
+
+		public bool SetValues(int offset, int count, ushort[] buffers)
+		{
+			if (buffers == null || offset < 0 || count <= 0 || offset + count > this.dataBuffer.Length)
+			{
+				return false;
+			}
+			int num = 0;
+			for (int i = offset; i < this.dataBuffer.Length; i++)
+			{
+				this.dataBuffer[i] = buffers[num];
+				num++;
+				if (num >= count)
+				{
+					return true;
+				}
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// A caller array that is already long enough is reused, and elements past count keep their
+		/// old values.
+		/// </summary>
+		public bool GetValues(int offset, int count, ref ushort[] buffers)
+		{
+			if (offset < 0 || count <= 0 || offset + count > this.dataBuffer.Length)
+			{
+				return false;
+			}
+			if (buffers == null || buffers.Length < count)
+			{
+				buffers = new ushort[count];
+			}
+			for (int i = 0; i < count; i++)
+			{
+				buffers[i] = this.dataBuffer[offset + i];
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Each word becomes 2 bytes in host byte order, so N words give 2N bytes.
+		/// </summary>
+		public override byte[] toBytes()
+		{
+			List<byte> list = new List<byte>();
+			foreach (ushort value in this.dataBuffer)
+			{
+				byte[] bytes = BitConverter.GetBytes(value);
+				list.AddRange(bytes);
+			}
+			return list.ToArray();
+		}
+	}
+
+	public class Register
+	{
+		private string name;
+
+		private RegType regType;
+
+		private DataType dataType;
+
+		private RegFormat regFormat;
+
+		private RegisterSeg[] regSegs;
+
+		public string Name
+		{
+			get
+			{
+				return this.name;
+			}
+		}
+
+		public RegType RegType
+		{
+			get
+			{
+				return this.regType;
+			}
+		}
+
+		public DataType DataType
+		{
+			get
+			{
+				return this.dataType;
+			}
+		}
+
+		public RegFormat RegFormat
+		{
+			get
+			{
+				return this.regFormat;
+			}
+		}
+
+		public RegisterSeg[] RegSegs
+		{
+			get
+			{
+				return this.regSegs;
+			}
+			set
+			{
+				this.regSegs = value;
+			}
+		}
+
+		/// <summary>
+		/// Segments are searched in order over [Address, Address+Length), and the first hit wins.
+		/// For example, with Address 100, Length 10, Offset 0x20 and RegFormatAddress 500, address
+		/// 105 maps to offset 0x25 and bus address 505.
+		/// </summary>
+		public RegisterSeg GetRegisterSeg(int address)
+		{
+			foreach (RegisterSeg registerSeg in this.RegSegs)
+			{
+				if (address >= registerSeg.Address && address < registerSeg.Address + registerSeg.Length)
+				{
+					return registerSeg;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// -1 means the address lies in no segment; RegFormatString relies on this.
+		/// </summary>
+		public int GetRegFormatAddress(int address)
+		{
+			foreach (RegisterSeg registerSeg in this.RegSegs)
+			{
+				if (address >= registerSeg.Address && address < registerSeg.Address + registerSeg.Length)
+				{
+					return registerSeg.RegFormatAddress;
+				}
+			}
+			return -1;
+		}
+
+		public int GetRegAddressOffset(int address)
+		{
+			foreach (RegisterSeg registerSeg in this.RegSegs)
+			{
+				if (address >= registerSeg.Address && address < registerSeg.Address + registerSeg.Length)
+				{
+					return registerSeg.Offset + address - registerSeg.Address;
+				}
+			}
+			return -1;
+		}
+
+		/// <summary>
+		/// Returns -1 outside all segments, and GetModbusAddress and IncAdd pass that on.
+		/// </summary>
+		public int GetModbusAddress(int address)
+		{
+			foreach (RegisterSeg registerSeg in this.RegSegs)
+			{
+				if (address >= registerSeg.Address && address < registerSeg.Address + registerSeg.Length)
+				{
+					return registerSeg.RegFormatAddress + address - registerSeg.Address;
+				}
+			}
+			return -1;
+		}
+
+		public CoilBuffer GetCoils(int address, ref int offset)
+		{
+			return null;
+		}
+
+		public RegBuffer GetRegs(int address, ref int offset)
+		{
+			return null;
+		}
+
+		public bool GetValues(int address, int len, ref ushort[] values)
+		{
+			return true;
+		}
+
+		public bool GetValues(int address, int len, ref BitArray coils)
+		{
+			return true;
+		}
+
+		private Register()
+		{
+		}
+
+		public static Register Create(string name, RegType regType, DataType dataType, RegFormat format, RegisterSeg[] segs)
+		{
+			return new Register
+			{
+				name = name,
+				regType = regType,
+				dataType = dataType,
+				regFormat = format,
+				regSegs = segs
+			};
+		}
+	}
+
+	public class ReadParam
+	{
+		private ModbusFuncCode funcCode;
+
+		private RegType regType;
+
+		private int offset;
+
+		private int count;
+
+		public static ReadParam Create(ModbusFuncCode funcCode, RegType regType, int offset, int count)
+		{
+			return new ReadParam
+			{
+				funcCode = funcCode,
+				regType = regType,
+				offset = offset,
+				count = count
+			};
+		}
+
+		protected ReadParam()
+		{
+		}
+
+		public ModbusFuncCode FuncCode
+		{
+			get
+			{
+				return this.funcCode;
+			}
+			set
+			{
+				this.funcCode = value;
+			}
+		}
+
+		public RegType RegType
+		{
+			get
+			{
+				return this.regType;
+			}
+			set
+			{
+				this.regType = value;
+			}
+		}
+
+		public int Offset
+		{
+			get
+			{
+				return this.offset;
+			}
+			set
+			{
+				this.offset = value;
+			}
+		}
+
+		public int Count
+		{
+			get
+			{
+				return this.count;
+			}
+			set
+			{
+				this.count = value;
+			}
+		}
+	}
+}

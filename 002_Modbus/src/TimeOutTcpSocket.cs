@@ -1,0 +1,29 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace Modbus
+{
+    public static class TimeOutTcpSocket
+    {
+        /// <summary>
+        /// The event starts unsignaled, so a wait blocks until it is set.
+        /// </summary>
+        static TimeOutTcpSocket()
+        {
+            success = false;
+            timeOutMonitor = new ManualResetEvent(false);
+        }
+
+        /// <summary>
+        /// These fields are static, so every Connect call shares one result, one error and one
+        /// event.
+        /// </summary>
+        private static bool success;
+        private static Exception exception = null;
+        private static ManualResetEvent timeOutMonitor;
+        public static TcpClient Connect(IPEndPoint remoteEndPoint, int timeoutMSec) { return null; }
+        private static void CallBackMethod(IAsyncResult asyncResult) { }
+    }
+}
