@@ -8,12 +8,10 @@ using System.Linq;
 using System.Threading;
 using System.Xml;
 using Modbus;
-using Modbus.Common;
+using static Modbus.Common;
 using MotionController.firmware;
 using MotionController.parse;
 using MotionController.util;
-using Register_v2;
-using Structure;
 
 namespace MotionController
 {
@@ -264,7 +262,7 @@ namespace MotionController
 		{
 			get
 			{
-				return this.communicate.StationAddress;
+				return this.CommuPortParam.Mode == PortType.Serial ? this.CommuPortParam.SerialPortParam.Station : this.CommuPortParam.NetPortParam.Station;
 			}
 		}
 
@@ -344,12 +342,10 @@ namespace MotionController
 			{
 				return this.commuParam;
 			}
-			// The new parameters are pushed straight into the link, so ModbusIns must be assigned
-			// before this setter.
+			// Only stored: OpenPort and Run open the port with these parameters.
 			set
 			{
 				this.commuParam = value;
-				this.communicate.Link.CommuParam = this.commuParam;
 			}
 		}
 
@@ -366,7 +362,7 @@ namespace MotionController
 		{
 			get
 			{
-				return this.waitEvent;
+				return this.communicate.Wait;
 			}
 		}
 
@@ -374,7 +370,7 @@ namespace MotionController
 		{
 			get
 			{
-				return this.CommuPortParam.portType;
+				return this.CommuPortParam.Mode;
 			}
 		}
 
@@ -398,7 +394,7 @@ namespace MotionController
 		{
 			get
 			{
-				return this.communicate.Link.PortIsOpen;
+				return this.communicate.IsOpened();
 			}
 		}
 
@@ -499,7 +495,7 @@ namespace MotionController
 		{
 			CoilBuffer coilBuffer = CoilBuffer.Create(1);
 			coilBuffer.dataBuffer[0] = status;
-			WriteParam item = WriteParam.Create(regType, address, coilBuffer);
+			WriteParam item = WriteParam.CreateCoil(ModbusFuncCode.WriteSingleCoil, regType, address, 1, coilBuffer.toBytes());
 			this.AddWriteParam(item);
 			return true;
 		}
@@ -530,12 +526,12 @@ namespace MotionController
 				foreach (object obj in elementsByTagName)
 				{
 					XmlNode xmlNode = (XmlNode)obj;
-					EnumRegType enumRegType = (EnumRegType)Enum.Parse(typeof(EnumRegType), xmlNode.SelectSingleNode("RegType").InnerText);
+					RegType enumRegType = (RegType)Enum.Parse(typeof(RegType), xmlNode.SelectSingleNode("RegType").InnerText);
 					RegType key = (RegType)enumRegType;
 					string innerText = xmlNode.SelectSingleNode("Name").InnerText;
-					RegType regType = (RegType)(EnumRegType)Enum.Parse(typeof(EnumRegType), xmlNode.SelectSingleNode("RegType").InnerText);
-					DataType dataType = (DataType)(EnumDataType)Enum.Parse(typeof(EnumDataType), xmlNode.SelectSingleNode("DataType").InnerText);
-					RegFormat regFormat = (RegFormat)(EnumRegFormat)Enum.Parse(typeof(EnumRegFormat), xmlNode.SelectSingleNode("RegFormat").InnerText);
+					RegType regType = (RegType)Enum.Parse(typeof(RegType), xmlNode.SelectSingleNode("RegType").InnerText);
+					DataType dataType = (DataType)Enum.Parse(typeof(DataType), xmlNode.SelectSingleNode("DataType").InnerText);
+					RegFormat regFormat = (RegFormat)Enum.Parse(typeof(RegFormat), xmlNode.SelectSingleNode("RegFormat").InnerText);
 					List<RegisterSeg> list = new List<RegisterSeg>();
 					XmlNodeList xmlNodeList = xmlNode.SelectSingleNode("RegisterSegs").SelectNodes("RegisterSeg");
 					foreach (object obj2 in xmlNodeList)
@@ -598,7 +594,7 @@ namespace MotionController
 			}
 			if (flag)
 			{
-				result = this.communicate.StopWhenPowerOn();
+				result = this.Stop();
 			}
 			else
 			{
@@ -609,9 +605,9 @@ namespace MotionController
 
 		public bool SetCommuReadTimeOut(int timeOut)
 		{
-			if (this.communicate.Link is SerialPortLink)
+			if (this.communicate.PortType == PortType.Serial)
 			{
-				(this.communicate.Link as SerialPortLink).ReadTimeout = timeOut;
+				this.communicate.ReceiveTimeOut = timeOut;
 				return true;
 			}
 			return false;
@@ -623,20 +619,20 @@ namespace MotionController
 		public int GetCommuReadTimeOut()
 		{
 			int result = 200;
-			if (this.communicate.Link is SerialPortLink)
+			if (this.communicate.PortType == PortType.Serial)
 			{
-				result = (this.communicate.Link as SerialPortLink).ReadTimeout;
+				result = this.communicate.ReceiveTimeOut;
 			}
-			else if (this.communicate.Link is TCPIP_Client)
+			else if (this.communicate.PortType == PortType.Net)
 			{
-				result = (this.communicate.Link as TCPIP_Client).ReadTimeout;
+				result = this.communicate.ReceiveTimeOut;
 			}
 			return result;
 		}
 
 		public bool OpenPort()
 		{
-			if (this.communicate.Open())
+			if (this.OpenCommuPort())
 			{
 				this.OnPortOpened();
 				return true;
@@ -667,7 +663,7 @@ namespace MotionController
 				this.ResetMonitor();
 				Thread.Sleep(50);
 			}
-			this.communicate.Close();
+			this.communicate.Closed();
 		}
 
 		public bool StartMotion()
@@ -689,7 +685,7 @@ namespace MotionController
 		private int CalcDataLength(ReadParam o)
 		{
 			int result = 0;
-			if (o.RegType == RegType.Coil || o.RegType == RegType.Input)
+			if (o.RegType < RegType.D)
 			{
 				result = o.Count / 8;
 				if (o.Count % 8 > 0)
@@ -710,7 +706,7 @@ namespace MotionController
 		public int CalBitLength(RegType regType, int address, int count)
 		{
 			int result = 0;
-			if (regType == RegType.Coil || regType == RegType.Input)
+			if (regType < RegType.D)
 			{
 				result = count / 8;
 				if (count % 8 > 0)
@@ -727,7 +723,7 @@ namespace MotionController
 
 		/// <summary>
 		/// Holds the lock on the list for the whole batch. Exceptions are swallowed and reported as
-		/// success; only a failed ProcessCycle returns false.
+		/// success; only a read that finds no ReadParam returns false.
 		/// </summary>
 		private bool ReadParamsBatch(List<ReadParam> o)
 		{
@@ -737,16 +733,14 @@ namespace MotionController
 				Monitor.Enter(o);
 				int num = o.Count * 4;
 				int num2 = 0;
-				while (num2 + num < o.Count)
+				while (num2 < o.Count)
 				{
-					this.ProcessWriteQueue();
 					Thread.Sleep(50);
 					int num3 = 0;
 					while (num3 < num && num2 + num3 < o.Count)
 					{
-						this.ReadNextParam();
 						Thread.Sleep(50);
-						if (!this.ProcessCycle())
+						if (!this.ReadNextParam())
 						{
 							result = false;
 							return result;
@@ -812,36 +806,37 @@ namespace MotionController
 					this.readIndex = 0;
 				}
 			}
-			Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Success;
+			Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Ok;
+			DataBuffer values = null;
 			int num2 = 0;
 			// Up to 5 attempts. After 4 consecutive failures (num reaches 4), the next pass marks
 			// the device offline and clears every read and write queue.
 			while (num2 < 5)
 			{
-				if (readParam.FuncCode == ModbusFuncCode.Read01)
+				if (readParam.FuncCode == ModbusFuncCode.ReadCoil)
 				{
 					CoilBuffer coilBuffer = CoilBuffer.Create(readParam.Count);
-					modbusResult = this.communicate.Read01(coilBuffer, readParam.Offset, readParam.Count);
+					modbusResult = this.ReadCoils(coilBuffer, readParam.Offset, readParam.Count);
+					values = coilBuffer;
 				}
-				else if (readParam.FuncCode == ModbusFuncCode.Read02)
-				{
-					CoilBuffer coilBuffer2 = CoilBuffer.Create(readParam.Count);
-					modbusResult = this.communicate.Read02Ex(coilBuffer2, readParam.Offset, readParam.Count);
-				}
-				else if (readParam.FuncCode == ModbusFuncCode.Read03)
+				else if (readParam.FuncCode == ModbusFuncCode.ReadReg)
 				{
 					RegBuffer regBuffer = RegBuffer.Create(readParam.Count);
-					modbusResult = this.communicate.Read03(regBuffer, readParam.Offset, readParam.Count);
+					modbusResult = this.ReadRegs(regBuffer, ModbusFuncCode.ReadReg, readParam.Offset);
+					values = regBuffer;
 				}
-				else if (readParam.FuncCode == ModbusFuncCode.Read04)
+				else if (readParam.FuncCode == ModbusFuncCode.ReadInputReg)
 				{
 					RegBuffer regBuffer2 = RegBuffer.Create(readParam.Count);
-					modbusResult = this.communicate.Read04Ex(regBuffer2, readParam.Offset, readParam.Count);
+					modbusResult = this.ReadRegs(regBuffer2, ModbusFuncCode.ReadInputReg, readParam.Offset);
+					values = regBuffer2;
 				}
 				// Run is set and reported only on a transition into Run, not on every successful
 				// read.
-				if (Modbus.ModbusResult.Success == modbusResult)
+				// Every good read goes to the register cache.
+				if (Modbus.ModbusResult.Ok == modbusResult)
 				{
+					this.CacheValues(readParam, values);
 					if (MotionDevice.Status.Run.Equals(this.curStatus))
 					{
 						break;
@@ -895,52 +890,35 @@ namespace MotionController
 			{
 				while (this.writeQueue.Count > 0)
 				{
-					Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Success;
+					Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Ok;
 					WriteParam writeParam = this.writeQueue.Dequeue();
-					if (writeParam.WriteFunc == ModbusFuncCode.Write05 && writeParam.Datas is CoilBuffer)
+					if (writeParam.FuncCode == ModbusFuncCode.WriteSingleCoil && writeParam.CoilBuffer != null)
 					{
-						bool b = (writeParam.Datas as CoilBuffer).dataBuffer[0];
+						bool b = BitArrayUtility.Get(writeParam.CoilBuffer, 0);
 						// BitConverter.GetBytes(bool) yields a single byte of 1 or 0.
-						modbusResult = this.communicate.Write05(writeParam.Offset, BitConverter.GetBytes(b)[0]);
+						modbusResult = this.communicate.WriteCoil(this.StationID, writeParam.Offset, BitConverter.GetBytes(b)[0]);
 					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write0F && writeParam.Datas is CoilBuffer)
+					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulCoils && writeParam.CoilBuffer != null)
 					{
-						CoilBuffer coilBuffer = writeParam.Datas as CoilBuffer;
-						byte[] array2 = new byte[coilBuffer.Count];
-						coilBuffer.dataBuffer.CopyTo(array2, 0);
-						modbusResult = this.communicate.Write0F(writeParam.Offset, array2);
+						modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
 					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write06 && writeParam.Datas is RegBuffer)
+					else if (writeParam.FuncCode == ModbusFuncCode.WriteSingleReg && writeParam.WordBuffer != null)
 					{
-						ushort v = (writeParam.Datas as RegBuffer).dataBuffer[0];
-						modbusResult = this.communicate.Write06(writeParam.Offset, v);
+						ushort v = writeParam.WordBuffer[0];
+						modbusResult = this.communicate.WriteReg(this.StationID, writeParam.Offset, v);
 					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write10 && writeParam.Datas is RegBuffer)
+					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.WordBuffer != null)
 					{
-						ushort[] datas = (writeParam.Datas as RegBuffer).dataBuffer;
-						modbusResult = this.communicate.Write10(writeParam.Offset, datas);
+						ushort[] datas = writeParam.WordBuffer;
+						modbusResult = this.communicate.WriteRegs(this.StationID, writeParam.Offset, datas.Length, datas);
 					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write10 && writeParam.Datas is CoilBuffer)
+					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.CoilBuffer != null)
 					{
-						CoilBuffer coilBuffer2 = writeParam.Datas as CoilBuffer;
-						byte[] array3 = new byte[coilBuffer2.Count];
-						coilBuffer2.dataBuffer.CopyTo(array3, 0);
-						modbusResult = this.communicate.Write0F(writeParam.Offset, array3);
-					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write0DEx && writeParam.Datas is CoilBuffer)
-					{
-						// 0xFF00 and 0x0000 are the standard Modbus encodings for coil ON and OFF.
-						ushort v2 = (writeParam.Datas as CoilBuffer).dataBuffer[0] ? (ushort)0xFF00 : (ushort)0;
-						modbusResult = this.communicate.Write0D(writeParam.Offset, v2);
-					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write11 && writeParam.Datas is RegBuffer)
-					{
-						RegBuffer regBuffer = writeParam.Datas as RegBuffer;
-						modbusResult = this.communicate.Write11(writeParam.Offset, regBuffer.dataBuffer.Length, regBuffer.dataBuffer);
+						modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
 					}
 					// A single failed write drops all pending reads, shift reads and writes.
 					// Queued work is not retried against a device that stopped answering.
-					if (Modbus.ModbusResult.Success != modbusResult)
+					if (Modbus.ModbusResult.Ok != modbusResult)
 					{
 						this.ProcessCycle();
 						lock (this.readParams)
@@ -992,48 +970,32 @@ namespace MotionController
 			{
 				while (this.writeQueue.Count > 0)
 				{
-					Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Success;
+					Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Ok;
 					WriteParam writeParam = this.writeQueue.Dequeue();
-					if (writeParam.WriteFunc == ModbusFuncCode.Write05 && writeParam.Datas is CoilBuffer)
+					if (writeParam.FuncCode == ModbusFuncCode.WriteSingleCoil && writeParam.CoilBuffer != null)
 					{
-						bool b = (writeParam.Datas as CoilBuffer).dataBuffer[0];
-						modbusResult = this.communicate.Write05(writeParam.Offset, BitConverter.GetBytes(b)[0]);
+						bool b = BitArrayUtility.Get(writeParam.CoilBuffer, 0);
+						modbusResult = this.communicate.WriteCoil(this.StationID, writeParam.Offset, BitConverter.GetBytes(b)[0]);
 					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write0F && writeParam.Datas is CoilBuffer)
+					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulCoils && writeParam.CoilBuffer != null)
 					{
-						CoilBuffer coilBuffer = writeParam.Datas as CoilBuffer;
-						byte[] array2 = new byte[coilBuffer.Count];
-						coilBuffer.dataBuffer.CopyTo(array2, 0);
-						modbusResult = this.communicate.Write0F(writeParam.Offset, array2);
+						modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
 					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write06 && writeParam.Datas is RegBuffer)
+					else if (writeParam.FuncCode == ModbusFuncCode.WriteSingleReg && writeParam.WordBuffer != null)
 					{
-						ushort v = (writeParam.Datas as RegBuffer).dataBuffer[0];
-						modbusResult = this.communicate.Write06(writeParam.Offset, v);
+						ushort v = writeParam.WordBuffer[0];
+						modbusResult = this.communicate.WriteReg(this.StationID, writeParam.Offset, v);
 					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write10 && writeParam.Datas is RegBuffer)
+					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.WordBuffer != null)
 					{
-						ushort[] datas = (writeParam.Datas as RegBuffer).dataBuffer;
-						modbusResult = this.communicate.Write10(writeParam.Offset, datas);
+						ushort[] datas = writeParam.WordBuffer;
+						modbusResult = this.communicate.WriteRegs(this.StationID, writeParam.Offset, datas.Length, datas);
 					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write10 && writeParam.Datas is CoilBuffer)
+					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.CoilBuffer != null)
 					{
-						CoilBuffer coilBuffer2 = writeParam.Datas as CoilBuffer;
-						byte[] array3 = new byte[coilBuffer2.Count];
-						coilBuffer2.dataBuffer.CopyTo(array3, 0);
-						modbusResult = this.communicate.Write0F(writeParam.Offset, array3);
+						modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
 					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write0DEx && writeParam.Datas is CoilBuffer)
-					{
-						ushort v2 = (writeParam.Datas as CoilBuffer).dataBuffer[0] ? (ushort)0xFF00 : (ushort)0;
-						modbusResult = this.communicate.Write0D(writeParam.Offset, v2);
-					}
-					else if (writeParam.WriteFunc == ModbusFuncCode.Write11 && writeParam.Datas is RegBuffer)
-					{
-						RegBuffer regBuffer = writeParam.Datas as RegBuffer;
-						modbusResult = this.communicate.Write11(writeParam.Offset, regBuffer.dataBuffer.Length, regBuffer.dataBuffer);
-					}
-					if (Modbus.ModbusResult.Success != modbusResult)
+					if (Modbus.ModbusResult.Ok != modbusResult)
 					{
 						MotionDevice.Status status = MotionDevice.Status.Stop;
 						bool result;
@@ -1125,12 +1087,11 @@ namespace MotionController
 
 		/// <summary>
 		/// The link is reopened with the current parameters on every call. The monitor starts only
-		/// from None (which is first changed to Stop) or Run; Stop and OffLine are refused.
+		/// from None or Run; Stop and OffLine are refused.
 		/// </summary>
 		public bool Run()
 		{
-			this.communicate.Link.CommuParam = this.CommuPortParam;
-			this.communicate.Link.PortOpen();
+			this.OpenCommuPort();
 			if (this.monitorRunning)
 			{
 				return true;
@@ -1139,7 +1100,6 @@ namespace MotionController
 			MotionDevice.Status status = this.curStatus;
 			if (MotionDevice.Status.None.Equals(status))
 			{
-				this.curStatus = MotionDevice.Status.Stop;
 				Monitor.Exit(this.statusLock);
 			}
 			else
@@ -1251,9 +1211,9 @@ namespace MotionController
 				RegisterSeg[] regSegs = register.RegSegs;
 				foreach (RegisterSeg registerSeg in regSegs)
 				{
-					if (offset >= registerSeg.Offset && offset < registerSeg.Offset + registerSeg.Length)
+					if (offset >= registerSeg.Offset && offset < registerSeg.Offset + registerSeg.Count)
 					{
-						return registerSeg.Address + offset - registerSeg.Offset;
+						return registerSeg.Start + offset - registerSeg.Offset;
 					}
 				}
 			}
@@ -1302,16 +1262,16 @@ namespace MotionController
 		{
 			byte[] array = new byte[2];
 			ModbusResult result;
-			if (ModbusResult.Success == (result = this.communicate.MEI219ReadID(array)))
+			if (ModbusResult.Ok == (result = this.communicate.ReadUniqueID(this.StationID, ref array)))
 			{
-				this.communicate.UniqueID = this.communicate.StationAddress * 256 + array[0];
+				this.UniqueID = this.StationID * 256 + array[0];
 			}
 			return result;
 		}
 
 		public ModbusResult WriteOem(string oem, int oemLen)
 		{
-			return this.communicate.WriteUniqueId(oem);
+			return this.communicate.WriteOem(this.StationID, oem, oemLen);
 		}
 
 		public int AnalyseNum(string name)
@@ -1320,11 +1280,11 @@ namespace MotionController
 		}
 
 		/// <summary>
-		/// Returns Label when no register has this name; if several match, the last one wins.
+		/// Returns None when no register has this name; if several match, the last one wins.
 		/// </summary>
 		public RegType String2Reg(string regname)
 		{
-			RegType result = RegType.Label;
+			RegType result = RegType.None;
 			Monitor.Enter(this.registersLock);
 			foreach (KeyValuePair<RegType, Register> keyValuePair in (from o in this.registers
 			where o.Value.Name.Equals(regname)
@@ -1361,11 +1321,11 @@ namespace MotionController
 		/// <summary>
 		/// Splits at the last underscore, so names that contain underscores still parse. Returns
 		/// true once the hex suffix parses, even if no register name matches and regType stays
-		/// Label.
+		/// None.
 		/// </summary>
 		public bool Analyse(string name, out RegType regType, out int address)
 		{
-			regType = RegType.Label;
+			regType = RegType.None;
 			address = -1;
 			if (string.IsNullOrEmpty(name))
 			{
@@ -1406,9 +1366,9 @@ namespace MotionController
 				register = this.registers[reg];
 				Monitor.Exit(this.registersLock);
 				int result = register.GetModbusAddress(offset);
-				// Coil and discrete-input addresses are shifted up by one relative to the segment
+				// Bit (coil) addresses are shifted up by one relative to the segment
 				// mapping.
-				if (reg == RegType.Coil || reg == RegType.DiscreteInput)
+				if (reg < RegType.D)
 				{
 					result++;
 				}
@@ -1422,21 +1382,22 @@ namespace MotionController
 		{
 			byte[] array = new byte[2];
 			ModbusResult result;
-			if (ModbusResult.Success == (result = this.communicate.MEI219ReadID(array)))
+			if (ModbusResult.Ok == (result = this.communicate.ReadUniqueID(this.StationID, ref array)))
 			{
-				this.communicate.UniqueID = this.communicate.StationAddress * 256 + array[0];
+				this.UniqueID = this.StationID * 256 + array[0];
+				id = array;
 			}
 			return result;
 		}
 
 		public ModbusResult ReadMacID(ref byte[] mac)
 		{
-			return this.communicate.ReadMacId(ref mac);
+			return this.communicate.ReadMac(this.StationID, ref mac);
 		}
 
 		public ModbusResult ReadCoil(int stationID, RegType reg, int offset, ref byte coil)
 		{
-			return this.communicate.Read01(stationID, offset, 1, ref coil);
+			return this.communicate.ReadCoil(stationID, offset, ref coil);
 		}
 
 		/// <summary>
@@ -1456,11 +1417,11 @@ namespace MotionController
 			{
 				array = new byte[num2 / 8];
 			}
-			ModbusResult result = this.communicate.Read01(stationID, offset - num, num2, ref array);
-			if (ModbusResult.Success == result)
+			ModbusResult result = this.communicate.ReadCoils(stationID, offset - num, num2, ref array);
+			if (ModbusResult.Ok == result)
 			{
 				Array.Copy(array, num / 8, coils, 0, array.Length - num / 8);
-				BitArray w = new BitArray(array[array.Length - 1]);
+				BitArray w = new BitArray(new byte[] { array[array.Length - 1] });
 				w.Length = num2 % 8;
 				int num3 = num + (array.Length - num / 8 - 1) * 8;
 				for (int i = 0; i < w.Length; i++)
@@ -1484,15 +1445,15 @@ namespace MotionController
 			{
 				array = new byte[num2 / 8];
 			}
-			ModbusResult result = this.communicate.Read01(stationID, offset - num, num2, ref array);
-			if (ModbusResult.Success == result)
+			ModbusResult result = this.communicate.ReadCoils(stationID, offset - num, num2, ref array);
+			if (ModbusResult.Ok == result)
 			{
 				BitArray readBits = new BitArray(array);
 				for (int j = 0; j < readBits.Length && j < coils.Length; j++)
 				{
 					coils[j] = readBits[j];
 				}
-				BitArray w = new BitArray(array[array.Length - 1]);
+				BitArray w = new BitArray(new byte[] { array[array.Length - 1] });
 				w.Length = num2 % 8;
 				int length = num + (array.Length - num / 8 - 1) * 8;
 				for (int i = 0; i < w.Length; i++)
@@ -1505,22 +1466,26 @@ namespace MotionController
 
 		public ModbusResult ReadReg(int stationID, RegType reg, int offset, ref uint dwValue)
 		{
-			return this.communicate.Read03(stationID, offset, 2, ref dwValue);
+			// Two words, low word first.
+			ushort[] words = new ushort[2];
+			ModbusResult result = this.communicate.ReadRegs(stationID, ModbusFuncCode.ReadReg, offset, ref words);
+			dwValue = Helper.MakeDWord(words[1], words[0]);
+			return result;
 		}
 
 		public ModbusResult ReadReg(int stationID, RegType reg, int offset, ref ushort word)
 		{
-			return this.communicate.Read03(stationID, offset, 1, ref word);
+			return this.communicate.ReadReg(stationID, ModbusFuncCode.ReadReg, offset, ref word);
 		}
 
 		public ModbusResult ReadRegs(int stationID, RegType reg, int offset, ref ushort[] regBuffer)
 		{
-			return this.communicate.Read03(stationID, offset, regBuffer.Length, ref regBuffer);
+			return this.communicate.ReadRegs(stationID, ModbusFuncCode.ReadReg, offset, ref regBuffer);
 		}
 
 		public ModbusResult ReadFile(int stationID, MODBUS_FILE_TYPE FileID, ref byte[] FileBuf, ReportProgressDelegate report = null, bool encrypt = true)
 		{
-			return this.communicate.ReadFileRecord(stationID, 0, FileID, ref FileBuf, report, encrypt);
+			return this.communicate.ReadFile(stationID, (int)FileID, ref FileBuf, report, encrypt, 0);
 		}
 
 		/// <summary>
@@ -1540,7 +1505,7 @@ namespace MotionController
 			{
 				array = new byte[num3 / 8];
 			}
-			this.communicate.Read01(stationID, offset - num2, num3, ref array);
+			this.communicate.ReadCoils(stationID, offset - num2, num3, ref array);
 			BitArray w = new BitArray(array);
 			for (int i = 0; i < num; i++)
 			{
@@ -1548,21 +1513,20 @@ namespace MotionController
 			}
 			byte[] array2 = new byte[(w.Count + 7) / 8];
 			w.CopyTo(array2, 0);
-			return this.communicate.Write0F(stationID, offset - num2, num3, array2);
+			return this.communicate.WriteCoils(stationID, offset - num2, num3, array2);
 		}
 
 		public ModbusResult WriteCoils(int stationID, RegType reg, int offset, int coilNum, byte[] coils)
 		{
-			return this.communicate.Write0F(stationID, offset, coilNum, coils);
+			return this.communicate.WriteCoils(stationID, offset, coilNum, coils);
 		}
 
 		/// <summary>
-		/// The value is widened to int, so four little-endian bytes are passed; the register value
-		/// sits in the first two.
+		/// Writes one holding register with function code 06.
 		/// </summary>
 		public ModbusResult WriteReg(int stationID, RegType reg, int offset, ushort regValue)
 		{
-			return this.communicate.Write06(stationID, offset, BitConverter.GetBytes((int)regValue));
+			return this.communicate.WriteReg(stationID, offset, regValue);
 		}
 
 		/// <summary>
@@ -1572,70 +1536,58 @@ namespace MotionController
 		{
 			if (regDatas.Length != regNums)
 			{
-				return ModbusResult.Failed;
+				return ModbusResult.Err;
 			}
-			return this.communicate.Write10(stationID, offset, regNums, regDatas);
+			return this.communicate.WriteRegs(stationID, offset, regNums, regDatas);
 		}
 
 		public ModbusResult WriteFile(int stationID, MODBUS_FILE_TYPE FileNum, byte[] FileBuf, ReportProgressDelegate report, bool encrypt = true)
 		{
 			if (FileBuf == null)
 			{
-				return ModbusResult.Failed;
+				return ModbusResult.Err;
 			}
 			// The image must be exactly GetFileSize words, at 2 bytes per word, or nothing is
 			// sent.
 			if (FileBuf.Length != CFirmware.GetFileSize(FileNum) * 2)
 			{
-				return ModbusResult.Failed;
+				return ModbusResult.Err;
 			}
-			return this.communicate.WriteFileRecord(stationID, 0, FileNum, FileBuf, report, encrypt, 0);
+			return this.communicate.WriteFile(stationID, (int)FileNum, FileBuf, report, encrypt, 0);
 		}
 
 		public void AsynReadData(RegType regType, int offset, int count, ref BitArray bits)
 		{
-			if (regType == RegType.Coil)
+			if (regType < RegType.D)
 			{
 				CoilBuffer coilBuffer = CoilBuffer.Create(count);
-				this.communicate.Read01(coilBuffer, offset, count);
+				this.ReadCoils(coilBuffer, offset, count);
 				coilBuffer.GetValues(0, count, ref bits);
 				return;
-			}
-			if (regType == RegType.Input)
-			{
-				CoilBuffer coilBuffer2 = CoilBuffer.Create(count);
-				this.communicate.Read02Ex(coilBuffer2, offset, count);
-				coilBuffer2.GetValues(0, count, ref bits);
 			}
 		}
 
 		/// <summary>
-		/// For input registers, words are copied only on a successful read. For holding registers,
+		/// Every word kind is read as holding registers, and
 		/// the buffer is copied whatever the result.
 		/// </summary>
 		public void AsynReadData(RegType regType, int offset, int count, ref ushort[] words)
 		{
-			if (regType == RegType.Register)
+			if (regType >= RegType.D)
 			{
 				RegBuffer regBuffer = RegBuffer.Create(count);
-				this.communicate.Read03(regBuffer, offset, count);
+				this.ReadRegs(regBuffer, ModbusFuncCode.ReadReg, offset);
 				regBuffer.GetValues(0, count, ref words);
 				return;
-			}
-			if (regType == RegType.InputRegister)
-			{
-				RegBuffer regBuffer2 = RegBuffer.Create(count);
-				ModbusResult modbusResult = this.communicate.Read04Ex(regBuffer2, offset, count);
-				if (ModbusResult.Success == modbusResult)
-				{
-					regBuffer2.GetValues(0, count, ref words);
-				}
 			}
 		}
 
 		public ModbusResult SetEncryptKey()
 		{
-			return this.communicate.SetEncryptKey();
+			// The key is the two bytes of the unique ID, written back as the cipher.
+			byte[] array = new byte[2];
+			ModbusResult result = this.communicate.ReadUniqueID(this.StationID, ref array);
+			return result == ModbusResult.Ok ? this.communicate.WriteCipher(this.StationID, array) : result;
 		}
 
 		/// <summary>
@@ -1645,9 +1597,9 @@ namespace MotionController
 		public ushort GetEncryptKey()
 		{
 			byte[] array = new byte[2];
-			ModbusResult modbusResult = this.communicate.ReadEncryptKey(ref array);
+			ModbusResult modbusResult = this.communicate.ReadUniqueID(this.StationID, ref array);
 			ushort result;
-			if (modbusResult == ModbusResult.Success)
+			if (modbusResult == ModbusResult.Ok)
 			{
 				result = BitConverter.ToUInt16(array, 0);
 			}
@@ -1814,7 +1766,7 @@ namespace MotionController
 		{
 			foreach (RegisterSeg registerSeg in this.RegSegs)
 			{
-				if (address >= registerSeg.Address && address < registerSeg.Address + registerSeg.Length)
+				if (address >= registerSeg.Start && address < registerSeg.Start + registerSeg.Count)
 				{
 					return registerSeg;
 				}
@@ -1829,9 +1781,9 @@ namespace MotionController
 		{
 			foreach (RegisterSeg registerSeg in this.RegSegs)
 			{
-				if (address >= registerSeg.Address && address < registerSeg.Address + registerSeg.Length)
+				if (address >= registerSeg.Start && address < registerSeg.Start + registerSeg.Count)
 				{
-					return registerSeg.RegFormatAddress;
+					return registerSeg.ModbusAddress;
 				}
 			}
 			return -1;
@@ -1841,9 +1793,9 @@ namespace MotionController
 		{
 			foreach (RegisterSeg registerSeg in this.RegSegs)
 			{
-				if (address >= registerSeg.Address && address < registerSeg.Address + registerSeg.Length)
+				if (address >= registerSeg.Start && address < registerSeg.Start + registerSeg.Count)
 				{
-					return registerSeg.Offset + address - registerSeg.Address;
+					return registerSeg.Offset + address - registerSeg.Start;
 				}
 			}
 			return -1;
@@ -1856,40 +1808,59 @@ namespace MotionController
 		{
 			foreach (RegisterSeg registerSeg in this.RegSegs)
 			{
-				if (address >= registerSeg.Address && address < registerSeg.Address + registerSeg.Length)
+				if (address >= registerSeg.Start && address < registerSeg.Start + registerSeg.Count)
 				{
-					return registerSeg.RegFormatAddress + address - registerSeg.Address;
+					return registerSeg.ModbusAddress + address - registerSeg.Start;
 				}
 			}
 			return -1;
 		}
 
+		/// <summary>
+		/// The cache buffer of the segment that holds the element address, with the address's index
+		/// in it through offset; null outside every segment.
+		/// </summary>
 		public CoilBuffer GetCoils(int address, ref int offset)
 		{
-			return null;
+			RegisterSeg registerSeg = this.regSegs.FirstOrDefault(seg => seg.IsValidAddress(address));
+			offset = registerSeg == null ? 0 : address - registerSeg.Start;
+			return registerSeg?.Coils;
 		}
 
 		public RegBuffer GetRegs(int address, ref int offset)
 		{
-			return null;
+			RegisterSeg registerSeg = this.regSegs.FirstOrDefault(seg => seg.IsValidAddress(address));
+			offset = registerSeg == null ? 0 : address - registerSeg.Start;
+			return registerSeg?.Regs;
 		}
 
 		public bool GetValues(int address, int len, ref ushort[] values)
 		{
-			return true;
+			int offset = 0;
+			RegBuffer regs = this.GetRegs(address, ref offset);
+			return regs != null && regs.GetValues(offset, len, ref values);
 		}
 
 		public bool GetValues(int address, int len, ref BitArray coils)
 		{
-			return true;
+			int offset = 0;
+			CoilBuffer buffer = this.GetCoils(address, ref offset);
+			return buffer != null && buffer.GetValues(offset, len, ref coils);
 		}
 
 		private Register()
 		{
 		}
 
+		/// <summary>
+		/// Each segment gets its cache buffer of the register's data type.
+		/// </summary>
 		public static Register Create(string name, RegType regType, DataType dataType, RegFormat format, RegisterSeg[] segs)
 		{
+			foreach (RegisterSeg registerSeg in segs)
+			{
+				registerSeg.CreateBuffer(dataType);
+			}
 			return new Register
 			{
 				name = name,

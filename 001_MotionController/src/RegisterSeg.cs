@@ -5,6 +5,8 @@ namespace MotionController {
         private int _bitLen = 0;
         private int _count = 0;
         private DataBuffer _buffer = null;
+        private int _offset = 0;
+        private string _dataName = null;
 
         /// <summary>
         /// Coil segments keep the given start. Other types round start up to a multiple of 2 for
@@ -13,7 +15,7 @@ namespace MotionController {
         public static RegisterSeg Create(DataType dataType, int start, int modAddress, int count, int bitLen) {
             switch (dataType)
             {
-                case DataType.Coil: break;
+                case DataType.Bit: break;
                 default:
                     {
                         if (bitLen == 16) {
@@ -26,6 +28,25 @@ namespace MotionController {
                     }
             }
             return new RegisterSeg { _start = start, _modAddr = modAddress, _count = count, _bitLen = bitLen };
+        }
+
+        /// <summary>
+        /// From the register file: the texts parse as decimal, offset is already parsed.
+        /// </summary>
+        public static RegisterSeg Create(string address, string length, string regFormatAddress, int offset, string dataName) {
+            return new RegisterSeg { _start = int.Parse(address), _count = int.Parse(length), _modAddr = int.Parse(regFormatAddress), _offset = offset, _dataName = dataName };
+        }
+
+        public void CreateBuffer(DataType dataType) {
+            _buffer = dataType == DataType.Bit ? (DataBuffer)CoilBuffer.Create(_count) : RegBuffer.Create(_count);
+        }
+
+        public int Offset {
+            get { return _offset; }
+        }
+
+        public string DataName {
+            get { return _dataName; }
         }
 
         public int Start {

@@ -16,6 +16,10 @@ namespace MotionController {
         public ReadParam RegSlave {
             get { return _regSlave; }
         }
+        /// <summary>
+        /// Cleared before each read pass of the monitor.
+        /// </summary>
+        public bool ActionFlag { get; set; }
     }
 
     public class WriteParam : ReadParam {
@@ -33,7 +37,7 @@ namespace MotionController {
             var param = new WriteParam();
             param.FuncCode = funCode;
             param.RegType = regType;
-            param.Address = address;
+            param.Offset = address;
             param.Count = count;
             return param;
         }
@@ -51,6 +55,18 @@ namespace MotionController {
             var param = WriteParam.Create(funcCode, regType, address, count);
             param._wordBuff = regs;
             return param;
+        }
+
+        /// <summary>
+        /// num words of v, low word first (words past the second are 0), written with WriteMulRegs.
+        /// </summary>
+        public static WriteParam CreateFormatWriteRegs(RegType regType, int address, int num, uint v) {
+            ushort[] regs = new ushort[num];
+            regs[0] = Modbus.Helper.LoWord(v);
+            if (num > 1) {
+                regs[1] = Modbus.Helper.HiWord(v);
+            }
+            return WriteParam.CreateReg(Modbus.ModbusFuncCode.WriteMulRegs, regType, address, num, regs);
         }
 
         public byte[] CoilBuffer {

@@ -9,13 +9,13 @@ namespace Modbus {
         private NetParam netPortParam;
 
         /// <summary>
-        /// Callers must handle a null result from these factories.
+        /// Create copies pm; the settings are structs, so the copy shares nothing but the MAC arrays.
         /// </summary>
-        public static CommuParam CreateDefault() { return null; }
-        public static CommuParam Create(CommuParam pm) { return null; }
+        public static CommuParam CreateDefault() { return new CommuParam { mode = PortType.Net, netPortParam = NetParam.CreateDefault() }; }
+        public static CommuParam Create(CommuParam pm) { return new CommuParam { mode = pm.mode, serialPortParam = pm.serialPortParam, netPortParam = pm.netPortParam }; }
 
-        public PortType Mode { get { return default(PortType); } set {} }
-        public SerialParam SerialPortParam { get { return default(SerialParam); } set {} }
-        public NetParam NetPortParam { get { return default(NetParam); } set {} }
+        public PortType Mode { get { return mode; } set { mode = value; } }
+        public SerialParam SerialPortParam { get { return serialPortParam; } set { serialPortParam = value; } }
+        public NetParam NetPortParam { get { return netPortParam; } set { netPortParam = value; } }
     }
 }

@@ -11,20 +11,24 @@ namespace Modbus
 
         public MySerialPort()
         {
+            m_Port = new System.IO.Ports.SerialPort();
         }
 
         public MySerialPort(string portName, int baudRate, System.IO.Ports.Parity parity, int dataBits, System.IO.Ports.StopBits stopBits)
         {
+            m_Port = new System.IO.Ports.SerialPort(portName, baudRate, parity, dataBits, stopBits);
         }
 
         public int ReadTimeOut
         {
             get
             {
-                return 0;
+                return m_ReadTimeOut;
             }
             set
             {
+                m_ReadTimeOut = value;
+                m_Port.ReadTimeout = value;
             }
         }
 
@@ -32,10 +36,12 @@ namespace Modbus
         {
             get
             {
-                return 0;
+                return m_WriteTimeOut;
             }
             set
             {
+                m_WriteTimeOut = value;
+                m_Port.WriteTimeout = value;
             }
         }
 
@@ -45,11 +51,27 @@ namespace Modbus
         /// </summary>
         public bool Open(string portName, int baudRate, System.IO.Ports.Parity parity, int dataBits, System.IO.Ports.StopBits stopBits, int timeOut)
         {
-            return true;
+            Close();
+            m_Port.PortName = portName;
+            m_Port.BaudRate = baudRate;
+            m_Port.Parity = parity;
+            m_Port.DataBits = dataBits;
+            m_Port.StopBits = stopBits;
+            ReadTimeOut = timeOut;
+            try
+            {
+                m_Port.Open();
+                return true;
+            }
+            catch (System.Exception)
+            {
+                return false;
+            }
         }
 
         public bool Close()
         {
+            m_Port.Close();
             return true;
         }
 
@@ -57,7 +79,7 @@ namespace Modbus
         {
             get
             {
-                return true;
+                return m_Port.IsOpen;
             }
         }
 
@@ -66,6 +88,8 @@ namespace Modbus
         /// </summary>
         public void ClearBuffer()
         {
+            m_Port.DiscardInBuffer();
+            m_Port.DiscardOutBuffer();
         }
 
         /// <summary>
@@ -75,7 +99,16 @@ namespace Modbus
         private bool ReadByte(out byte result)
         {
             result = 0;
-            return true;
+            try
+            {
+                int value = m_Port.ReadByte();
+                result = (byte)value;
+                return value >= 0;
+            }
+            catch (System.TimeoutException)
+            {
+                return false;
+            }
         }
 
         /// <summary>
@@ -84,22 +117,28 @@ namespace Modbus
         /// </summary>
         public int Receive(byte[] buffer, int offset, int count)
         {
-            return 0;
+            int received = 0;
+            while (received < count && ReadByte(out buffer[offset + received]))
+            {
+                received++;
+            }
+            return received;
         }
 
         public int Read(byte[] buffer, int offset, int count)
         {
-            return 0;
+            return Receive(buffer, offset, count);
         }
 
         public int Send(byte[] buffer, int offset, int count)
         {
-            return 0;
+            m_Port.Write(buffer, offset, count);
+            return count;
         }
 
         public int Write(byte[] buffer, int offset, int count)
         {
-            return 0;
+            return Send(buffer, offset, count);
         }
     }
 }

@@ -19,11 +19,11 @@ namespace Modbus
         public int Station;
 
         /// <summary>
-        /// Default settings. Only the struct's default values are shown here.
+        /// Default settings: Modbus TCP to port 502 of this machine, station 1.
         /// </summary>
         public static NetParam CreateDefault()
         {
-            return default(NetParam);
+            return new NetParam { Protocol = ProtocolType.Tcp, LocalIP = IPAddress.Any, RemoteIP = IPAddress.Loopback, RemotePort = 502, Station = 1 };
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace Modbus
         /// </summary>
         public static NetParam Create(IPAddress localIP, byte[] localMac, IPAddress remoteIP, byte[] remoteMac, int remotePort)
         {
-            return default(NetParam);
+            return new NetParam { Mode = NetMode.Mac, Protocol = ProtocolType.Udp, LocalIP = localIP, LocalMac = localMac, RemoteIP = remoteIP, RemoteMac = remoteMac, RemotePort = remotePort };
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace Modbus
         /// </summary>
         public static NetParam Create(IPAddress remoteIP, int remotePort, ProtocolType protocol)
         {
-            return default(NetParam);
+            return new NetParam { Protocol = protocol, LocalIP = IPAddress.Any, RemoteIP = remoteIP, RemotePort = remotePort };
         }
     }
     /// <summary>
@@ -49,16 +49,21 @@ namespace Modbus
     {
         private Socket _socket;
         private NetParam m_NetParam;
+        /// <summary>
+        /// Kept apart from the socket, so it holds before Open and also bounds the TCP connect.
+        /// </summary>
+        private int m_ReceiveTimeOut = 1000;
 
         public NetPort()
         {
+            m_NetParam = NetParam.CreateDefault();
         }
 
         public Socket Socket
         {
             get
             {
-                return null;
+                return _socket;
             }
         }
 
@@ -66,10 +71,11 @@ namespace Modbus
         {
             get
             {
-                return default(NetParam);
+                return m_NetParam;
             }
             set
             {
+                m_NetParam = value;
             }
         }
 
@@ -77,10 +83,12 @@ namespace Modbus
         {
             get
             {
-                return 0;
+                return m_ReceiveTimeOut;
             }
             set
             {
+                m_ReceiveTimeOut = value;
+                if (_socket != null) _socket.ReceiveTimeout = value;
             }
         }
 
@@ -88,7 +96,7 @@ namespace Modbus
         {
             get
             {
-                return true;
+                return _socket != null && (_socket.ProtocolType != ProtocolType.Tcp || _socket.Connected);
             }
         }
 
@@ -97,12 +105,27 @@ namespace Modbus
         /// </summary>
         public bool ReOpen()
         {
-            return true;
+            if (m_NetParam.Mode == NetMode.Mac) return Open(m_NetParam.LocalIP, m_NetParam.LocalMac, m_NetParam.RemoteIP, m_NetParam.RemoteMac, m_NetParam.RemotePort);
+            return Open(m_NetParam.RemoteIP, m_NetParam.RemotePort, m_NetParam.Protocol);
         }
 
         public bool Open(IPAddress ipAdd, int port, ProtocolType protocol)
         {
-            return true;
+            Closed();
+            m_NetParam = Keep(NetParam.Create(ipAdd, port, protocol));
+            try
+            {
+                _socket = new Socket(ipAdd.AddressFamily, protocol == ProtocolType.Tcp ? SocketType.Stream : SocketType.Dgram, protocol);
+                _socket.ReceiveTimeout = m_ReceiveTimeOut;
+                if (protocol == ProtocolType.Tcp) _socket.Connect(new[] { ipAdd }, port, TimeSpan.FromMilliseconds(m_ReceiveTimeOut));
+                else _socket.Connect(ipAdd, port);
+                return true;
+            }
+            catch (Exception)
+            {
+                Closed();
+                return false;
+            }
         }
 
         /// <summary>
@@ -111,12 +134,49 @@ namespace Modbus
         /// </summary>
         public bool Open(IPAddress localIP, byte[] localMac, IPAddress remoteIP, byte[] remoteMac, int port)
         {
-            return true;
+            Closed();
+            m_NetParam = Keep(NetParam.Create(localIP, localMac, remoteIP, remoteMac, port));
+            try
+            {
+                // Not connected: in MAC mode datagrams from any sender are read and sorted by MAC.
+                _socket = new Socket(remoteIP.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+                _socket.ReceiveTimeout = m_ReceiveTimeOut;
+                _socket.Bind(new IPEndPoint(localIP, 0));
+                return true;
+            }
+            catch (Exception)
+            {
+                Closed();
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A new NetParam from Open keeps the station of the one it replaces.
+        /// </summary>
+        private NetParam Keep(NetParam param)
+        {
+            param.Station = m_NetParam.Station;
+            return param;
         }
 
         public int Send(byte[] buffer, int offset, int length)
         {
-            return 0;
+            try
+            {
+                if (m_NetParam.Mode != NetMode.Mac) return _socket.Send(buffer, offset, length, SocketFlags.None);
+                // MAC mode: remote (destination) and local (source) MAC ahead of the frame.
+                int macLen = m_NetParam.RemoteMac.Length + m_NetParam.LocalMac.Length;
+                byte[] datagram = new byte[macLen + length];
+                m_NetParam.RemoteMac.CopyTo(datagram, 0);
+                m_NetParam.LocalMac.CopyTo(datagram, m_NetParam.RemoteMac.Length);
+                Array.Copy(buffer, offset, datagram, macLen, length);
+                return _socket.SendTo(datagram, new IPEndPoint(m_NetParam.RemoteIP, m_NetParam.RemotePort)) - macLen;
+            }
+            catch (Exception)
+            {
+                return 0;
+            }
         }
 
         /// <summary>
@@ -125,12 +185,38 @@ namespace Modbus
         /// </summary>
         private bool CompareMacAdd(byte[] source, byte[] localMac, byte[] remoteMac)
         {
+            for (int i = 0; i < localMac.Length; i++)
+            {
+                if (source[i] != localMac[i]) return false;
+            }
+            for (int i = 0; i < remoteMac.Length; i++)
+            {
+                if (source[localMac.Length + i] != remoteMac[i]) return false;
+            }
             return true;
         }
 
         public int Receive(byte[] buffer, int offset, int length)
         {
-            return 0;
+            try
+            {
+                if (m_NetParam.Mode != NetMode.Mac) return _socket.Receive(buffer, offset, length, SocketFlags.None);
+                int macLen = m_NetParam.RemoteMac.Length + m_NetParam.LocalMac.Length;
+                byte[] datagram = new byte[macLen + length];
+                while (true)
+                {
+                    int n = _socket.Receive(datagram);
+                    if (n >= macLen && CompareMacAdd(datagram, m_NetParam.LocalMac, m_NetParam.RemoteMac))
+                    {
+                        Array.Copy(datagram, macLen, buffer, offset, n - macLen);
+                        return n - macLen;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                return 0;
+            }
         }
 
         /// <summary>
@@ -138,14 +224,24 @@ namespace Modbus
         /// </summary>
         public void clear()
         {
+            try
+            {
+                while (_socket != null && _socket.Available > 0) _socket.Receive(new byte[_socket.Available]);
+            }
+            catch (SocketException)
+            {
+            }
         }
 
         public void Closed()
         {
+            _socket?.Close();
+            _socket = null;
         }
 
         public void Dispose()
         {
+            Closed();
         }
     }
 }

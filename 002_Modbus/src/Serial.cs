@@ -20,7 +20,7 @@ namespace Modbus
 
         public static SerialParam Create(string name, int baud, Parity parity, int dataBit, StopBits stopBit, uint timeOut)
         {
-            return default(SerialParam);
+            return new SerialParam { PortName = name, BaudRate = baud, Parity = parity, DataBits = dataBit, StopBits = stopBit, TimeOut = timeOut };
         }
     }
     /// <summary>
@@ -38,16 +38,19 @@ namespace Modbus
 
         public Serial()
         {
+            m_Port = new SerialPortEx();
+            m_Port.ReadTimeOut = (int)Default_Receive_Timeout;
         }
 
         public int ReceiveTimeOut
         {
             get
             {
-                return 0;
+                return m_Port.ReadTimeOut;
             }
             set
             {
+                m_Port.ReadTimeOut = value;
             }
         }
 
@@ -57,11 +60,12 @@ namespace Modbus
         /// </summary>
         public void SetReadTimeOut(int timeOut)
         {
+            ReceiveTimeOut = timeOut;
         }
 
         public int GetReadTimeOut()
         {
-            return 0;
+            return ReceiveTimeOut;
         }
 
         /// <summary>
@@ -69,27 +73,29 @@ namespace Modbus
         /// </summary>
         public bool Open(SerialParam param)
         {
-            return true;
+            return Open(param.PortName, param.BaudRate, param.Parity, param.DataBits, param.StopBits, param.TimeOut);
         }
 
         public bool Open(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits, uint timeOut)
         {
-            return true;
+            return m_Port.Open(portName, baudRate, parity, dataBits, stopBits, timeOut);
         }
 
         public void Dispose()
         {
+            m_Port.Dispose();
         }
 
         public void Closed()
         {
+            m_Port.Close();
         }
 
         public bool IsOpen
         {
             get
             {
-                return true;
+                return m_Port.IsOpen;
             }
         }
 
@@ -98,17 +104,17 @@ namespace Modbus
         /// </summary>
         public bool StopWaiting()
         {
-            return true;
+            return m_Port.StopWaiting();
         }
 
         public int Send(byte[] buffer, int offset, int count)
         {
-            return 0;
+            return m_Port.Write(buffer, offset, count);
         }
 
         public int Receive(byte[] buffer, int offset, int count)
         {
-            return 0;
+            return m_Port.Read(buffer, offset, count);
         }
 
         /// <summary>
@@ -116,6 +122,7 @@ namespace Modbus
         /// </summary>
         public void clear()
         {
+            m_Port.ClearBuffer();
         }
     }
 }

@@ -51,6 +51,11 @@ namespace Modbus
 
         #region IDisposable
 
+        public SerialPortEx()
+        {
+            port_ = CreateComPort();
+        }
+
         /// <summary>
         /// This handle is owned by this instance and released through DeleteComPort in Dispose.
         /// </summary>
@@ -61,7 +66,7 @@ namespace Modbus
         /// called.
         /// </summary>
         ~SerialPortEx() { Dispose(); }
-        private void ReleasePort() { }
+        private void ReleasePort() { ClosePort(port_); }
         /// <summary>
         /// Suppressing finalization after deletion keeps the finalizer from running the native
         /// delete a second time.
@@ -72,20 +77,20 @@ namespace Modbus
 
         #region プロパティ
 
-        public int ReadTimeOut { get { return 0; } set { } }
+        public int ReadTimeOut { get { return GetReadTimeOut(port_); } set { SetReadTimeOut(port_, value); } }
 
         #endregion
 
-        public bool ClearBuffer() { return true; }
+        public bool ClearBuffer() { return ClearBuffer(port_) != 0; }
 
-        public bool Close() { return true; }
+        public bool Close() { ReleasePort(); return true; }
 
-        private bool IsOpen_ { get { return true; } }
-        public bool IsOpen { get { return true; } }
-        public bool StopWaiting() { return true; }
+        private bool IsOpen_ { get { return IsOpened(port_) != 0; } }
+        public bool IsOpen { get { return IsOpen_; } }
+        public bool StopWaiting() { return StopWaiting(port_) != 0; }
 
-        public bool Open(string name, int baudRate, Parity parity, int dataBits, StopBits stopBits, uint readTimeOut) { return true; }
-        public int Read(byte[] buffer, int offset, int len) { return 0; }
-        public int Write(byte[] buffer, int offset, int len) { return 0; }
+        public bool Open(string name, int baudRate, Parity parity, int dataBits, StopBits stopBits, uint readTimeOut) { return Open(port_, name, baudRate, (int)parity, dataBits, (int)stopBits, readTimeOut) != 0; }
+        public int Read(byte[] buffer, int offset, int len) { return Read(port_, buffer, offset, len); }
+        public int Write(byte[] buffer, int offset, int len) { return Write(port_, buffer, offset, len); }
     }
 }

@@ -23,7 +23,35 @@ namespace Modbus
         private static bool success;
         private static Exception exception = null;
         private static ManualResetEvent timeOutMonitor;
-        public static TcpClient Connect(IPEndPoint remoteEndPoint, int timeoutMSec) { return null; }
-        private static void CallBackMethod(IAsyncResult asyncResult) { }
+        public static TcpClient Connect(IPEndPoint remoteEndPoint, int timeoutMSec)
+        {
+            timeOutMonitor.Reset();
+            success = false;
+            exception = null;
+            TcpClient client = new TcpClient(remoteEndPoint.AddressFamily);
+            client.BeginConnect(remoteEndPoint.Address, remoteEndPoint.Port, CallBackMethod, client);
+            if (timeOutMonitor.WaitOne(timeoutMSec, false) && success)
+            {
+                return client;
+            }
+            client.Close();
+            throw exception ?? new TimeoutException("TCP connect timed out");
+        }
+        private static void CallBackMethod(IAsyncResult asyncResult)
+        {
+            try
+            {
+                (asyncResult.AsyncState as TcpClient).EndConnect(asyncResult);
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                exception = ex;
+            }
+            finally
+            {
+                timeOutMonitor.Set();
+            }
+        }
     }
 }

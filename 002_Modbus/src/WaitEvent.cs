@@ -13,23 +13,23 @@ namespace Modbus
         /// This event starts unsignaled and is created with the instance.
         /// </summary>
         private ManualResetEvent monitor_ = new ManualResetEvent(false);
-        public ManualResetEvent ManualReset { get { return null; } }
+        public ManualResetEvent ManualReset { get { return monitor_; } }
 
         /// <summary>
         /// The cancel state lives apart from the event, so setting it does not signal any waiter.
         /// </summary>
         private bool isCancelld_ = false;
-        public void TryCancelled() { }
-        public void UnTryCancelled() { }
+        public void TryCancelled() { isCancelld_ = true; }
+        public void UnTryCancelled() { isCancelld_ = false; }
 
         #endregion
 
 
 
 
-        public void Reinit() { }
+        public void Reinit() { isCancelld_ = false; monitor_.Reset(); }
 
-        public void Cancelled() { }
-        public bool IsCancelled() { return true; }
+        public void Cancelled() { isCancelld_ = true; monitor_.Set(); }
+        public bool IsCancelled() { return isCancelld_; }
     }
 }

@@ -1,0 +1,21 @@
+using System.Runtime.InteropServices;
+
+namespace MotionController.firmware
+{
+	public class CFirmware
+	{
+		/// <summary>
+		/// The file's size in 16-bit words; 0 for a file type whose size is not known here.
+		/// </summary>
+		public static int GetFileSize(MODBUS_FILE_TYPE type)
+		{
+			switch (type)
+			{
+				case MODBUS_FILE_TYPE.MODBUS_FILE_PLC_PROP:
+					return Marshal.SizeOf(typeof(PLCProp)) / 2;
+				default:
+					return 0;
+			}
+		}
+	}
+}
