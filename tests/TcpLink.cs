@@ -3,6 +3,10 @@ using System.Net;
 using System.Net.Sockets;
 using Modbus;
 
+// The tests wait on sockets, serial lines and the monitor's worker: run one class at a time, so
+// that none of them waits on a thread pool that the others have filled.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
