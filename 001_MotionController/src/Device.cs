@@ -489,7 +489,7 @@ namespace MotionController
 
 		/// <summary>
 		/// Only queues a one-coil write built from status. The frame is sent later, when
-		/// ProcessWriteQueue or ProcessCycle drains the queue.
+		/// ProcessCycle drains the queue.
 		/// </summary>
 		public bool AsyncWriteBit(RegType regType, int address, int bit, bool status)
 		{
