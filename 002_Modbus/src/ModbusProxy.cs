@@ -376,7 +376,7 @@ namespace Modbus {
             }
             int end = readByte(recvBufs, ref recvIndex);
             end += recvIndex;
-            if (end > recvBufMax) {
+            if (end > recvBufMax || end == recvIndex) {
                 return ModbusResult.Err;
             }
             while (coilIndex < coils.Length && recvIndex + 1 <= end) {

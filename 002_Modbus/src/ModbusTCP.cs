@@ -409,9 +409,9 @@ namespace Modbus
                     return ModbusResult.Cancelled;
                 }
                 ModbusResult result = WriteFileS(stationID, FileNum, done, sendBuf, MaxBufSize, recvBuf, MaxBufSize, out len, FileBuf, FileBuf.Length, encrypt, key);
-                if (result != ModbusResult.Ok)
+                if (result != ModbusResult.Ok || len == 0)
                 {
-                    return result;
+                    return result == ModbusResult.Ok ? ModbusResult.Err : result;
                 }
                 report?.Invoke(Math.Min(done + len, FileBuf.Length), FileBuf.Length);
             }
