@@ -1822,14 +1822,14 @@ namespace MotionController
 		/// </summary>
 		public CoilBuffer GetCoils(int address, ref int offset)
 		{
-			RegisterSeg registerSeg = this.regSegs.FirstOrDefault(seg => seg.IsValidAddress(address));
+			RegisterSeg registerSeg = this.GetRegisterSeg(address);
 			offset = registerSeg == null ? 0 : address - registerSeg.Start;
 			return registerSeg?.Coils;
 		}
 
 		public RegBuffer GetRegs(int address, ref int offset)
 		{
-			RegisterSeg registerSeg = this.regSegs.FirstOrDefault(seg => seg.IsValidAddress(address));
+			RegisterSeg registerSeg = this.GetRegisterSeg(address);
 			offset = registerSeg == null ? 0 : address - registerSeg.Start;
 			return registerSeg?.Regs;
 		}
