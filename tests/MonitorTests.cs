@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
@@ -60,6 +61,47 @@ namespace Tests
             Assert.True(device.Stop());
             Assert.False(device.IsMonitor || device.MonitorIsOK);
             Assert.Equal(new[] { MotionDevice.Status.Run }, reports);
+        }
+
+        private ushort Cached(RegType type, int address)
+        {
+            ushort[] values = null;
+            return device.Regs[type].GetValues(address, 1, ref values) ? values[0] : (ushort)0;
+        }
+
+        [Fact]
+        public void OneCycleReadsEveryReadParam()
+        {
+            sim.Regs[101] = 11;
+            sim.Coils[210] = 1;
+            sim.Regs[0x2006] = 6;
+            device.AddReadParam(ReadParam.Create(ModbusFuncCode.ReadReg, RegType.D, 100, 2));
+            device.AddReadParam(ReadParam.Create(ModbusFuncCode.ReadCoil, RegType.M, 200, 11));
+            device.AddReadParam(ReadParam.Create(ModbusFuncCode.ReadReg, RegType.R, 0x2005, 2));
+            Assert.True(device.Run());
+            WaitFor(() => Reported(MotionDevice.Status.Run));
+            // Stop lets the first cycle end and starts no other.
+            Assert.True(device.Stop());
+            BitArray bits = null;
+            Assert.True(device.Regs[RegType.M].GetValues(210, 1, ref bits) && bits[0]);
+            Assert.Equal((11, 6), (Cached(RegType.D, 101), Cached(RegType.R, 6)));
+        }
+
+        [Fact]
+        public void ReadsGoOnAfterRemoveReadParam()
+        {
+            sim.Regs[160] = 7;
+            sim.Regs[161] = 8;
+            var first = ReadParam.Create(ModbusFuncCode.ReadReg, RegType.D, 160, 1);
+            device.AddReadParam(first);
+            // 250 bytes: the first cycle ends after this one, so the next starts at the last ReadParam.
+            device.AddReadParam(ReadParam.Create(ModbusFuncCode.ReadReg, RegType.D, 170, 125));
+            device.AddReadParam(ReadParam.Create(ModbusFuncCode.ReadReg, RegType.D, 161, 1));
+            Assert.True(device.Run());
+            WaitFor(() => Cached(RegType.D, 160) == 7);
+            device.RemoveReadParam(first);
+            WaitFor(() => Cached(RegType.D, 161) == 8);
+            Assert.True(device.Stop());
         }
 
         [Fact]

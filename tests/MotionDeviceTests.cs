@@ -69,7 +69,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ReadCoilsOfACountThatIsNoMultipleOfEight()
+        public void ReadCoilsOfAnyOffsetAndCount()
         {
             foreach (int i in new[] { 16, 18, 27, 28 }) sim.Coils[i] = 1;
             byte[] coils = new byte[2];
@@ -78,6 +78,17 @@ namespace Tests
             BitArray bits = new BitArray(13);
             Assert.Equal(ModbusResult.Ok, device.ReadCoils(3, RegType.M, 16, 13, ref bits));
             Assert.Equal(new[] { 0, 2, 11, 12 }, Enumerable.Range(0, 13).Where(i => bits[i]));
+
+            // From an offset that is no multiple of eight, bit i is coil offset + i.
+            for (int i = 0; i < 16; i++) sim.Coils[i] = (byte)((0x49B5 >> i) & 1);
+            Assert.Equal(ModbusResult.Ok, device.ReadCoils(3, RegType.M, 3, 11, ref coils));
+            Assert.Equal(new byte[] { 0x36, 0x01 }, coils);
+            bits = new BitArray(11);
+            Assert.Equal(ModbusResult.Ok, device.ReadCoils(3, RegType.M, 3, 11, ref bits));
+            Assert.Equal(new[] { 1, 2, 4, 5, 8 }, Enumerable.Range(0, 11).Where(i => bits[i]));
+            byte[] one = new byte[1];
+            Assert.Equal(ModbusResult.Ok, device.ReadCoils(3, RegType.M, 10, 5, ref one));
+            Assert.Equal(0x12, one[0]);
         }
 
         [Fact]

@@ -68,10 +68,11 @@ namespace Tests
         }
 
         [Fact]
-        public void UnknownRegTypeLoadsAsNoMap()
+        public void UnknownRegTypeOrAnElementTheSchemaRefusesLoadsAsNoMap()
         {
             Assert.NotNull(Load(Block("D", "Reg", Seg(0, 10, 0))).Regs);
             Assert.Null(Load(Block("Q", "Reg", Seg(0, 10, 0))).Regs);
+            Assert.Null(Load(Block("D", "Reg", Seg(0, 10, 0)).Replace("</Name>", "</Name><Extra/>")).Regs);
         }
 
         [Fact]

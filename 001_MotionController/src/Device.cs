@@ -522,6 +522,7 @@ namespace MotionController
 				xmlDocument.XmlResolver = null;
 				xmlDocument.Schemas.Add(FuncXMLSchema.GetSchema(FuncXMLSchema.SchemaType.RegisterDefine));
 				xmlDocument.Load(o);
+				xmlDocument.Validate(null);
 				XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName("Block");
 				foreach (object obj in elementsByTagName)
 				{
@@ -757,7 +758,7 @@ namespace MotionController
 							{
 								ReadParam current = enumerator.Current;
 								bool flag = false;
-								if (o.IndexOf(current) > num2 + num3)
+								if (o.IndexOf(current) >= num2 + num3)
 								{
 									flag = true;
 								}
@@ -799,12 +800,12 @@ namespace MotionController
 			ReadParam readParam = null;
 			lock (this.readParams)
 			{
-				readParam = this.readParams[this.readIndex];
-				this.readIndex++;
 				if (this.readIndex >= this.readParams.Count)
 				{
 					this.readIndex = 0;
 				}
+				readParam = this.readParams[this.readIndex];
+				this.readIndex++;
 			}
 			Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Ok;
 			DataBuffer values = null;
@@ -1401,12 +1402,12 @@ namespace MotionController
 		}
 
 		/// <summary>
-		/// Reads from the start of the containing byte so the reply is byte-aligned. For example,
-		/// offset 10 and 5 coils give num=2, a read of 7 coils from 8, and a 1-byte buffer.
+		/// Reads from offset itself: bit i of coils is coil offset + i. For example, offset 10 and
+		/// 5 coils give a read of 5 coils from 10 and a 1-byte buffer.
 		/// </summary>
 		public ModbusResult ReadCoils(int stationID, RegType reg, int offset, int coilCount, ref byte[] coils)
 		{
-			int num = offset % 8;
+			int num = 0;
 			int num2 = num + coilCount;
 			byte[] array;
 			if (num2 % 8 > 0)
@@ -1434,7 +1435,7 @@ namespace MotionController
 
 		public ModbusResult ReadCoils(int stationID, RegType reg, int offset, int coilCount, ref BitArray coils)
 		{
-			int num = offset % 8;
+			int num = 0;
 			int num2 = num + coilCount;
 			byte[] array;
 			if (num2 % 8 > 0)
