@@ -143,6 +143,7 @@ namespace Tests
             param.SerialPortParam = line;
             serial.CommuPortParam = param;
             Assert.True(serial.OpenPort());
+            Assert.Equal(500, serial.GetCommuReadTimeOut());
             Assert.True(serial.SetCommuReadTimeOut(700));
             Assert.Equal(700, serial.GetCommuReadTimeOut());
             Assert.False(device.SetCommuReadTimeOut(700));

@@ -32,6 +32,8 @@ namespace Tests
         [Fact]
         public void RegistersCoilsIdentificationAndFile()
         {
+            // A stop while nothing waits is dropped before the next request.
+            Assert.True(serial.StopWaiting());
             Assert.Equal(ModbusResult.Ok, modbus.ReadID(1));
             ushort[] values = Enumerable.Range(0, 200).Select(i => (ushort)(i + 1000)).ToArray();
             Assert.Equal(ModbusResult.Ok, modbus.WriteRegs(1, 10, values.Length, values));

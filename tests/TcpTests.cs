@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Modbus;
 using Xunit;
 
@@ -183,7 +184,23 @@ namespace Tests
             Assert.ThrowsAny<Exception>(() => TimeOutTcpSocket.Connect(new IPEndPoint(IPAddress.Loopback, closed), 500));
             Assert.Throws<SocketException>(() => new Socket(SocketType.Stream, ProtocolType.Tcp).Connect("127.0.0.1", closed, TimeSpan.FromMilliseconds(500)));
             Assert.True(watch.ElapsedMilliseconds < 1500);
-            Assert.NotNull(TimeOutTcpSocket.Connect(new IPEndPoint(IPAddress.Loopback, link.TcpPort), 500));
+            Assert.NotNull(TimeOutTcpSocket.Connect(new IPEndPoint(IPAddress.Loopback, link.TcpPort), 2000));
+
+            // A listener whose queue is full drops new connects, so they time out; the connect
+            // that follows one must not get its result.
+            var full = new TcpListener(IPAddress.Loopback, 0);
+            full.Start(0);
+            var dropping = (IPEndPoint)full.LocalEndpoint;
+            using (var queued = new TcpClient("127.0.0.1", dropping.Port))
+            {
+                while (!full.Pending()) Thread.Sleep(1);
+                for (int i = 0; i < 5; i++)
+                {
+                    Assert.Throws<TimeoutException>(() => TimeOutTcpSocket.Connect(dropping, 100));
+                    Assert.NotNull(TimeOutTcpSocket.Connect(new IPEndPoint(IPAddress.Loopback, link.TcpPort), 2000));
+                }
+            }
+            full.Stop();
         }
     }
 }

@@ -38,7 +38,6 @@ namespace Modbus
             m_modbusProxy = new ModbusProxy();
             m_portLocker = new object();
             MaxBufSize = 256;
-            m_ReceiveTimeOut = serial.ReceiveTimeOut;
         }
 
         public Serial Serial
@@ -61,11 +60,10 @@ namespace Modbus
         {
             get
             {
-                return m_ReceiveTimeOut;
+                return m_Serial.ReceiveTimeOut;
             }
             set
             {
-                m_ReceiveTimeOut = value;
                 m_Serial.ReceiveTimeOut = value;
             }
         }

@@ -30,12 +30,20 @@ namespace Modbus
             exception = null;
             TcpClient client = new TcpClient(remoteEndPoint.AddressFamily);
             client.BeginConnect(remoteEndPoint.Address, remoteEndPoint.Port, CallBackMethod, client);
-            if (timeOutMonitor.WaitOne(timeoutMSec, false) && success)
+            if (timeOutMonitor.WaitOne(timeoutMSec, false))
             {
-                return client;
+                if (success)
+                {
+                    return client;
+                }
+                client.Close();
+                throw exception;
             }
+            // Closing ends the pending connect. Its callback is waited for, so that it cannot set
+            // the result of the next call.
             client.Close();
-            throw exception ?? new TimeoutException("TCP connect timed out");
+            timeOutMonitor.WaitOne();
+            throw new TimeoutException("TCP connect timed out");
         }
         private static void CallBackMethod(IAsyncResult asyncResult)
         {

@@ -2,7 +2,8 @@
  * Stand-in for the device maker's native serial port library (SerialPort.dll): the same calls
  * over a POSIX tty with termios. The port name is a device path (such as a pseudo-terminal);
  * parity and stop bits take System.IO.Ports' enum values. Read waits at most the read timeout
- * for all len bytes and returns what came; StopWaiting ends a waiting Read early.
+ * for all len bytes and returns what came; StopWaiting ends a waiting Read early, and ClearBuffer
+ * drops a stop that no Read took.
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -53,6 +54,13 @@ ComPort *CreateComPort(void)
     if (pipe2(p->wake, O_NONBLOCK | O_CLOEXEC) != 0)
         p->wake[0] = p->wake[1] = -1;
     return p;
+}
+
+static void drain_wake(ComPort *p)
+{
+    char drain[16];
+    while (p->wake[0] >= 0 && read(p->wake[0], drain, sizeof drain) > 0)
+        ;
 }
 
 int ClosePort(ComPort *p)
@@ -124,7 +132,6 @@ int IsOpened(ComPort *p) { return p->fd >= 0; }
 
 int Read(ComPort *p, uint8_t *buffer, int offset, int len)
 {
-    char drain[16];
     int got = 0;
     long long end = now_ms() + p->readTimeout;
     while (p->fd >= 0 && got < len) {
@@ -138,8 +145,7 @@ int Read(ComPort *p, uint8_t *buffer, int offset, int len)
         if (r <= 0)
             break;
         if (f[1].revents & POLLIN) {
-            while (read(p->wake[0], drain, sizeof drain) > 0)
-                ;
+            drain_wake(p);
             break;
         }
         ssize_t n = read(p->fd, buffer + offset + got, len - got);
@@ -171,6 +177,10 @@ int Write(ComPort *p, const uint8_t *buffer, int offset, int len)
     return put;
 }
 
-int ClearBuffer(ComPort *p) { return p->fd >= 0 && tcflush(p->fd, TCIOFLUSH) == 0; }
+int ClearBuffer(ComPort *p)
+{
+    drain_wake(p);
+    return p->fd >= 0 && tcflush(p->fd, TCIOFLUSH) == 0;
+}
 
 int StopWaiting(ComPort *p) { return p->wake[1] >= 0 && write(p->wake[1], "", 1) == 1; }
