@@ -119,6 +119,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AWriteThatThrowsLeavesTheQueueOpen()
+        {
+            // 16 coils from a 1-byte buffer: the frame cannot be built and the write throws.
+            device.AddWriteParam(WriteParam.CreateCoil(ModbusFuncCode.WriteMulCoils, RegType.M, 0, 16, new byte[1]));
+            Assert.True(device.Run());
+            WaitFor(() => !device.IsMonitor);
+            // A thread of its own: a pool thread could be the one that still holds the lock.
+            var add = new Thread(() => device.AsyncWriteBit(RegType.M, 7, 0, true)) { IsBackground = true };
+            add.Start();
+            Assert.True(add.Join(2000));
+        }
+
+        [Fact]
         public void PowerOnStopWithNothingPendingNeedsNoTraffic()
         {
             var idle = MotionDeviceTests.NewDevice();

@@ -887,67 +887,76 @@ namespace MotionController
 		private bool ProcessWriteQueue()
 		{
 			Monitor.Enter(this.writeQueue);
-			if (this.writeQueue.Count > 0)
+			try
 			{
-				while (this.writeQueue.Count > 0)
+				if (this.writeQueue.Count > 0)
 				{
-					Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Ok;
-					WriteParam writeParam = this.writeQueue.Dequeue();
-					if (writeParam.FuncCode == ModbusFuncCode.WriteSingleCoil && writeParam.CoilBuffer != null)
+					while (this.writeQueue.Count > 0)
 					{
-						bool b = BitArrayUtility.Get(writeParam.CoilBuffer, 0);
-						// BitConverter.GetBytes(bool) yields a single byte of 1 or 0.
-						modbusResult = this.communicate.WriteCoil(this.StationID, writeParam.Offset, BitConverter.GetBytes(b)[0]);
-					}
-					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulCoils && writeParam.CoilBuffer != null)
-					{
-						modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
-					}
-					else if (writeParam.FuncCode == ModbusFuncCode.WriteSingleReg && writeParam.WordBuffer != null)
-					{
-						ushort v = writeParam.WordBuffer[0];
-						modbusResult = this.communicate.WriteReg(this.StationID, writeParam.Offset, v);
-					}
-					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.WordBuffer != null)
-					{
-						ushort[] datas = writeParam.WordBuffer;
-						modbusResult = this.communicate.WriteRegs(this.StationID, writeParam.Offset, datas.Length, datas);
-					}
-					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.CoilBuffer != null)
-					{
-						modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
-					}
-					// A single failed write drops all pending reads, shift reads and writes.
-					// Queued work is not retried against a device that stopped answering.
-					if (Modbus.ModbusResult.Ok != modbusResult)
-					{
-						this.ProcessCycle();
-						lock (this.readParams)
+						Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Ok;
+						WriteParam writeParam = this.writeQueue.Dequeue();
+						if (writeParam.FuncCode == ModbusFuncCode.WriteSingleCoil && writeParam.CoilBuffer != null)
 						{
-							this.readParams.Clear();
+							bool b = BitArrayUtility.Get(writeParam.CoilBuffer, 0);
+							// BitConverter.GetBytes(bool) yields a single byte of 1 or 0.
+							modbusResult = this.communicate.WriteCoil(this.StationID, writeParam.Offset, BitConverter.GetBytes(b)[0]);
 						}
-						lock (this.pendingReadParams)
+						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulCoils && writeParam.CoilBuffer != null)
 						{
-							this.pendingReadParams.Clear();
+							modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
 						}
-						lock (this.shiftReadParams)
+						else if (writeParam.FuncCode == ModbusFuncCode.WriteSingleReg && writeParam.WordBuffer != null)
 						{
-							this.shiftReadParams.Clear();
+							ushort v = writeParam.WordBuffer[0];
+							modbusResult = this.communicate.WriteReg(this.StationID, writeParam.Offset, v);
 						}
-						lock (this.writeQueue)
+						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.WordBuffer != null)
 						{
-							this.writeQueue.Clear();
+							ushort[] datas = writeParam.WordBuffer;
+							modbusResult = this.communicate.WriteRegs(this.StationID, writeParam.Offset, datas.Length, datas);
 						}
-						break;
+						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.CoilBuffer != null)
+						{
+							modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
+						}
+						// A single failed write drops all pending reads, shift reads and writes.
+						// Queued work is not retried against a device that stopped answering.
+						if (Modbus.ModbusResult.Ok != modbusResult)
+						{
+							this.ProcessCycle();
+							lock (this.readParams)
+							{
+								this.readParams.Clear();
+							}
+							lock (this.pendingReadParams)
+							{
+								this.pendingReadParams.Clear();
+							}
+							lock (this.shiftReadParams)
+							{
+								this.shiftReadParams.Clear();
+							}
+							lock (this.writeQueue)
+							{
+								this.writeQueue.Clear();
+							}
+							break;
+						}
 					}
 				}
 			}
-			Monitor.Exit(this.writeQueue);
+			finally
+			{
+				Monitor.Exit(this.writeQueue);
+			}
 			int num = 0;
 			// Shift reads are re-armed before each read pass by clearing their action flags.
-			foreach (ShiftReadParam shiftReadParam in this.shiftReadParams)
+			lock (this.shiftReadParams)
 			{
-				shiftReadParam.ActionFlag = false;
+				foreach (ShiftReadParam shiftReadParam in this.shiftReadParams)
+				{
+					shiftReadParam.ActionFlag = false;
+				}
 			}
 			while (num < 1)
 			{
@@ -967,66 +976,75 @@ namespace MotionController
 		private bool ProcessCycle()
 		{
 			Monitor.Enter(this.writeQueue);
-			if (this.writeQueue.Count > 0)
+			try
 			{
-				while (this.writeQueue.Count > 0)
+				if (this.writeQueue.Count > 0)
 				{
-					Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Ok;
-					WriteParam writeParam = this.writeQueue.Dequeue();
-					if (writeParam.FuncCode == ModbusFuncCode.WriteSingleCoil && writeParam.CoilBuffer != null)
+					while (this.writeQueue.Count > 0)
 					{
-						bool b = BitArrayUtility.Get(writeParam.CoilBuffer, 0);
-						modbusResult = this.communicate.WriteCoil(this.StationID, writeParam.Offset, BitConverter.GetBytes(b)[0]);
-					}
-					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulCoils && writeParam.CoilBuffer != null)
-					{
-						modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
-					}
-					else if (writeParam.FuncCode == ModbusFuncCode.WriteSingleReg && writeParam.WordBuffer != null)
-					{
-						ushort v = writeParam.WordBuffer[0];
-						modbusResult = this.communicate.WriteReg(this.StationID, writeParam.Offset, v);
-					}
-					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.WordBuffer != null)
-					{
-						ushort[] datas = writeParam.WordBuffer;
-						modbusResult = this.communicate.WriteRegs(this.StationID, writeParam.Offset, datas.Length, datas);
-					}
-					else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.CoilBuffer != null)
-					{
-						modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
-					}
-					if (Modbus.ModbusResult.Ok != modbusResult)
-					{
-						MotionDevice.Status status = MotionDevice.Status.Stop;
-						bool result;
-						try
+						Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Ok;
+						WriteParam writeParam = this.writeQueue.Dequeue();
+						if (writeParam.FuncCode == ModbusFuncCode.WriteSingleCoil && writeParam.CoilBuffer != null)
 						{
-							Monitor.Enter(this.statusLock);
-							this.curStatus = status;
-							if (!MotionDevice.Status.Stop.Equals(this.curStatus))
+							bool b = BitArrayUtility.Get(writeParam.CoilBuffer, 0);
+							modbusResult = this.communicate.WriteCoil(this.StationID, writeParam.Offset, BitConverter.GetBytes(b)[0]);
+						}
+						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulCoils && writeParam.CoilBuffer != null)
+						{
+							modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
+						}
+						else if (writeParam.FuncCode == ModbusFuncCode.WriteSingleReg && writeParam.WordBuffer != null)
+						{
+							ushort v = writeParam.WordBuffer[0];
+							modbusResult = this.communicate.WriteReg(this.StationID, writeParam.Offset, v);
+						}
+						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.WordBuffer != null)
+						{
+							ushort[] datas = writeParam.WordBuffer;
+							modbusResult = this.communicate.WriteRegs(this.StationID, writeParam.Offset, datas.Length, datas);
+						}
+						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.CoilBuffer != null)
+						{
+							modbusResult = this.communicate.WriteCoils(this.StationID, writeParam.Offset, writeParam.Count, writeParam.CoilBuffer);
+						}
+						if (Modbus.ModbusResult.Ok != modbusResult)
+						{
+							MotionDevice.Status status = MotionDevice.Status.Stop;
+							bool result;
+							try
 							{
-								this.ReportMsg(this.curStatus);
+								Monitor.Enter(this.statusLock);
+								this.curStatus = status;
+								if (!MotionDevice.Status.Stop.Equals(this.curStatus))
+								{
+									this.ReportMsg(this.curStatus);
+								}
 							}
-						}
-						catch (Exception ex)
-						{
-							this.curStatus = MotionDevice.Status.None;
-							result = false;
-							return result;
-						}
-						finally
-						{
-							Monitor.Exit(this.statusLock);
+							catch (Exception ex)
+							{
+								this.curStatus = MotionDevice.Status.None;
+								result = false;
+								return result;
+							}
+							finally
+							{
+								Monitor.Exit(this.statusLock);
+							}
 						}
 					}
 				}
 			}
-			Monitor.Exit(this.writeQueue);
-			int num = 0;
-			foreach (ShiftReadParam shiftReadParam in this.shiftReadParams)
+			finally
 			{
-				shiftReadParam.ActionFlag = false;
+				Monitor.Exit(this.writeQueue);
+			}
+			int num = 0;
+			lock (this.shiftReadParams)
+			{
+				foreach (ShiftReadParam shiftReadParam in this.shiftReadParams)
+				{
+					shiftReadParam.ActionFlag = false;
+				}
 			}
 			while (num < 1)
 			{
