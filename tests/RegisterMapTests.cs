@@ -37,7 +37,7 @@ namespace Tests
         public void NamesFormatAndParse()
         {
             Assert.Equal("D_001A", device.RegFormatString(RegType.D, 0x1A));
-            Assert.Equal("R_2000", device.RegFormatString(RegType.R, 5));
+            Assert.Equal("R_2005", device.RegFormatString(RegType.R, 5));
             Assert.Equal("R_1388", device.RegFormatString(RegType.R, 5000));
             RegType type;
             int address;
@@ -65,6 +65,7 @@ namespace Tests
             Assert.Equal(0xCA, split.Address2Offset(RegType.D, 12));
             Assert.Equal(12, split.Offset2Address(RegType.D, 0xCA));
             Assert.Equal(202, split.GetModbusAddress(RegType.D, 12));
+            Assert.Equal(-1, split.Offset2Address(RegType.R, 0));
         }
 
         [Fact]

@@ -1214,6 +1214,7 @@ namespace MotionController
 		/// <summary>
 		/// Inverse of Address2Offset. If the register lock cannot be taken immediately, this gives
 		/// -1 instead of waiting.
+		/// A register type that is not in the map gives -1 too.
 		/// </summary>
 		public int Offset2Address(RegType regType, int offset)
 		{
@@ -1225,6 +1226,11 @@ namespace MotionController
 			while (num >= 0 && Monitor.TryEnter(this.registersLock))
 			{
 				num--;
+				if (!this.registers.ContainsKey(regType))
+				{
+					Monitor.Exit(this.registersLock);
+					return -1;
+				}
 				Register register = this.registers[regType];
 				Monitor.Exit(this.registersLock);
 				RegisterSeg[] regSegs = register.RegSegs;
@@ -1510,6 +1516,7 @@ namespace MotionController
 		/// <summary>
 		/// Read-modify-write: the whole aligned byte range is read first, so coils that share the
 		/// first or last byte keep their current state when the block is written back.
+		/// If that read fails, nothing is written and its result is returned.
 		/// </summary>
 		public ModbusResult WriteCoils(int stationID, RegType reg, int offset, int num, BitArray coils)
 		{
@@ -1524,7 +1531,11 @@ namespace MotionController
 			{
 				array = new byte[num3 / 8];
 			}
-			this.communicate.ReadCoils(stationID, offset - num2, num3, ref array);
+			ModbusResult result = this.communicate.ReadCoils(stationID, offset - num2, num3, ref array);
+			if (ModbusResult.Ok != result)
+			{
+				return result;
+			}
 			BitArray w = new BitArray(array);
 			for (int i = 0; i < num; i++)
 			{
@@ -1802,7 +1813,7 @@ namespace MotionController
 			{
 				if (address >= registerSeg.Start && address < registerSeg.Start + registerSeg.Count)
 				{
-					return registerSeg.ModbusAddress;
+					return registerSeg.ModbusAddress + address - registerSeg.Start;
 				}
 			}
 			return -1;
