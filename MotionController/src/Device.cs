@@ -37,9 +37,9 @@ namespace MotionController
 
 		public static CoilBuffer Create(int count)
 		{
-			CoilBuffer CoilBuffer = new CoilBuffer();
-			CoilBuffer.dataBuffer = new BitArray(count);
-			return CoilBuffer;
+			CoilBuffer coilBuffer = new CoilBuffer();
+			coilBuffer.dataBuffer = new BitArray(count);
+			return coilBuffer;
 		}
 
 		/// <summary>
@@ -52,12 +52,12 @@ namespace MotionController
 			{
 				return false;
 			}
-			int num = 0;
+			int source = 0;
 			for (int i = offset; i < this.dataBuffer.Count; i++)
 			{
-				this.dataBuffer[i] = BitArrayUtility.Get(buffers, num);
-				num++;
-				if (num >= count)
+				this.dataBuffer[i] = BitArrayUtility.Get(buffers, source);
+				source++;
+				if (source >= count)
 				{
 					return true;
 				}
@@ -71,12 +71,12 @@ namespace MotionController
 			{
 				return false;
 			}
-			int num = 0;
+			int source = 0;
 			for (int i = offset; i < this.dataBuffer.Count; i++)
 			{
-				this.dataBuffer[i] = buffers[num];
-				num++;
-				if (num >= buffers.Count)
+				this.dataBuffer[i] = buffers[source];
+				source++;
+				if (source >= buffers.Count)
 				{
 					break;
 				}
@@ -117,21 +117,21 @@ namespace MotionController
 		public override byte[] toBytes()
 		{
 			int count = this.dataBuffer.Count;
-			byte[] array = new byte[(count - 1) / 8 + 1];
-			int num = 0;
+			byte[] bytes = new byte[(count - 1) / MotionDevice.byte_bits + 1];
+			int byteIndex = 0;
 			for (int i = 0; i < count; i++)
 			{
-				int num2 = i % 8;
-				if (i != 0 && num2 == 0)
+				int bit = i % MotionDevice.byte_bits;
+				if (i != 0 && bit == 0)
 				{
-					num++;
+					byteIndex++;
 				}
 				if (this.dataBuffer[i])
 				{
-					array[num] = (byte)(array[num] + (1 << num2));
+					bytes[byteIndex] = (byte)(bytes[byteIndex] + (1 << bit));
 				}
 			}
-			return array;
+			return bytes;
 		}
 	}
 
@@ -230,8 +230,6 @@ namespace MotionController
 
 		private ICommunicate communicate;
 
-		private WaitEvent waitEvent;
-
 		private bool monitorRunning;
 
 		private object syncRoot;
@@ -277,7 +275,7 @@ namespace MotionController
 				Monitor.Enter(this.statusLock);
 				result = this.curStatus;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				this.curStatus = MotionDevice.Status.None;
 				result = MotionDevice.Status.None;
@@ -320,7 +318,7 @@ namespace MotionController
 				{
 					result = Path.GetDirectoryName(typeof(MotionDevice).Assembly.Location).Replace('\\', '/') + "/";
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					result = "";
 				}
@@ -398,9 +396,9 @@ namespace MotionController
 			}
 		}
 
-		private void AddReadParamCore(ReadParam o)
+		private void AddReadParamCore(ReadParam param)
 		{
-			this.readParams.Add(o);
+			this.readParams.Add(param);
 		}
 
 		/// <summary>
@@ -458,9 +456,9 @@ namespace MotionController
 			Monitor.Exit(this.shiftReadParams);
 		}
 
-		private void RemoveReadParamCore(ReadParam o)
+		private void RemoveReadParamCore(ReadParam param)
 		{
-			this.readParams.Remove(o);
+			this.readParams.Remove(param);
 		}
 
 		public void RemoveReadParam(ReadParam param)
@@ -511,47 +509,43 @@ namespace MotionController
 		/// Any parse failure, including an unknown enum name, a missing child node or a RegType
 		/// repeated across blocks, discards the whole map and returns null.
 		/// </summary>
-		private Dictionary<RegType, Register> LoadRegisters(string o)
+		private Dictionary<RegType, Register> LoadRegisters(string path)
 		{
-			Dictionary<RegType, Register> dictionary = null;
+			Dictionary<RegType, Register> map = null;
 			try
 			{
-				dictionary = new Dictionary<RegType, Register>();
+				map = new Dictionary<RegType, Register>();
 				XmlDocument xmlDocument = new XmlDocument();
 				// With no resolver, loading the file cannot fetch external entities or DTDs.
 				xmlDocument.XmlResolver = null;
 				xmlDocument.Schemas.Add(FuncXMLSchema.GetSchema(FuncXMLSchema.SchemaType.RegisterDefine));
-				xmlDocument.Load(o);
+				xmlDocument.Load(path);
 				xmlDocument.Validate(null);
-				XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName("Block");
-				foreach (object obj in elementsByTagName)
+				XmlNodeList blocks = xmlDocument.GetElementsByTagName("Block");
+				foreach (XmlNode block in blocks)
 				{
-					XmlNode xmlNode = (XmlNode)obj;
-					RegType enumRegType = (RegType)Enum.Parse(typeof(RegType), xmlNode.SelectSingleNode("RegType").InnerText);
-					RegType key = (RegType)enumRegType;
-					string innerText = xmlNode.SelectSingleNode("Name").InnerText;
-					RegType regType = (RegType)Enum.Parse(typeof(RegType), xmlNode.SelectSingleNode("RegType").InnerText);
-					DataType dataType = (DataType)Enum.Parse(typeof(DataType), xmlNode.SelectSingleNode("DataType").InnerText);
-					RegFormat regFormat = (RegFormat)Enum.Parse(typeof(RegFormat), xmlNode.SelectSingleNode("RegFormat").InnerText);
-					List<RegisterSeg> list = new List<RegisterSeg>();
-					XmlNodeList xmlNodeList = xmlNode.SelectSingleNode("RegisterSegs").SelectNodes("RegisterSeg");
-					foreach (object obj2 in xmlNodeList)
+					string name = block.SelectSingleNode("Name").InnerText;
+					RegType regType = (RegType)Enum.Parse(typeof(RegType), block.SelectSingleNode("RegType").InnerText);
+					DataType dataType = (DataType)Enum.Parse(typeof(DataType), block.SelectSingleNode("DataType").InnerText);
+					RegFormat regFormat = (RegFormat)Enum.Parse(typeof(RegFormat), block.SelectSingleNode("RegFormat").InnerText);
+					List<RegisterSeg> segs = new List<RegisterSeg>();
+					XmlNodeList segNodes = block.SelectSingleNode("RegisterSegs").SelectNodes("RegisterSeg");
+					foreach (XmlNode segNode in segNodes)
 					{
-						XmlNode xmlNode2 = (XmlNode)obj2;
 						// Only Offset is parsed as hex here. The other segment fields go to
 						// RegisterSeg.Create as raw text.
-						RegisterSeg item = RegisterSeg.Create(xmlNode2.SelectSingleNode("Address").InnerText, xmlNode2.SelectSingleNode("Length").InnerText, xmlNode2.SelectSingleNode("RegFormatAddress").InnerText, this.ParseHex(xmlNode2.SelectSingleNode("Offset").InnerText), xmlNode2.SelectSingleNode("DataName").InnerText);
-						list.Add(item);
+						RegisterSeg seg = RegisterSeg.Create(segNode.SelectSingleNode("Address").InnerText, segNode.SelectSingleNode("Length").InnerText, segNode.SelectSingleNode("RegFormatAddress").InnerText, this.ParseHex(segNode.SelectSingleNode("Offset").InnerText), segNode.SelectSingleNode("DataName").InnerText);
+						segs.Add(seg);
 					}
-					Register value = Register.Create(innerText, regType, dataType, regFormat, list.ToArray());
-					dictionary.Add(key, value);
+					Register register = Register.Create(name, regType, dataType, regFormat, segs.ToArray());
+					map.Add(regType, register);
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				dictionary = null;
+				map = null;
 			}
-			return dictionary;
+			return map;
 		}
 
 		public bool AsyncWriteReg(RegType regType, int address, int num, uint v)
@@ -568,13 +562,13 @@ namespace MotionController
 		public bool PowerOnStop()
 		{
 			Monitor.Enter(this.pendingReadParams);
-			bool flag = false;
+			bool pending = false;
 			bool result;
 			try
 			{
 				if (this.pendingReadParams.Count > 0)
 				{
-					flag = true;
+					pending = true;
 				}
 			}
 			finally
@@ -583,17 +577,17 @@ namespace MotionController
 			}
 			if (this.readParams.Count > 0)
 			{
-				flag = true;
+				pending = true;
 			}
 			if (this.shiftReadParams.Count > 0)
 			{
-				flag = true;
+				pending = true;
 			}
 			if (this.writeQueue.Count > 0)
 			{
-				flag = true;
+				pending = true;
 			}
-			if (flag)
+			if (pending)
 			{
 				result = this.Stop();
 			}
@@ -683,20 +677,20 @@ namespace MotionController
 		/// and registers take 2 bytes each. For example, 10 coils give 2 bytes and 10 registers
 		/// give 20 bytes.
 		/// </summary>
-		private int CalcDataLength(ReadParam o)
+		private int CalcDataLength(ReadParam param)
 		{
 			int result = 0;
-			if (o.RegType < RegType.D)
+			if (param.RegType < RegType.D)
 			{
-				result = o.Count / 8;
-				if (o.Count % 8 > 0)
+				result = param.Count / byte_bits;
+				if (param.Count % byte_bits > 0)
 				{
 					result++;
 				}
 			}
 			else
 			{
-				result = o.Count * 2;
+				result = param.Count * Helper.word_bytes;
 			}
 			return result;
 		}
@@ -709,15 +703,15 @@ namespace MotionController
 			int result = 0;
 			if (regType < RegType.D)
 			{
-				result = count / 8;
-				if (count % 8 > 0)
+				result = count / byte_bits;
+				if (count % byte_bits > 0)
 				{
 					result++;
 				}
 			}
 			else
 			{
-				result = count * 2;
+				result = count * Helper.word_bytes;
 			}
 			return result;
 		}
@@ -726,19 +720,19 @@ namespace MotionController
 		/// Holds the lock on the list for the whole batch. Exceptions are swallowed and reported as
 		/// success; only a read that finds no ReadParam returns false.
 		/// </summary>
-		private bool ReadParamsBatch(List<ReadParam> o)
+		private bool ReadParamsBatch(List<ReadParam> paramList)
 		{
 			bool result;
 			try
 			{
-				Monitor.Enter(o);
-				int num = o.Count * 4;
-				int num2 = 0;
-				while (num2 < o.Count)
+				Monitor.Enter(paramList);
+				int batchSize = paramList.Count * 4;
+				int start = 0;
+				while (start < paramList.Count)
 				{
 					Thread.Sleep(50);
-					int num3 = 0;
-					while (num3 < num && num2 + num3 < o.Count)
+					int index = 0;
+					while (index < batchSize && start + index < paramList.Count)
 					{
 						Thread.Sleep(50);
 						if (!this.ReadNextParam())
@@ -746,33 +740,33 @@ namespace MotionController
 							result = false;
 							return result;
 						}
-						if (num3 + this.CalcDataLength(o[num2 + num3]) > 250)
+						if (index + this.CalcDataLength(paramList[start + index]) > 250)
 						{
 							break;
 						}
-						using (List<ReadParam>.Enumerator enumerator = (from a in o
-						where a.FuncCode == o[num2 + num3].FuncCode && a.RegType == o[num2 + num3].RegType && a.Offset == o[num2 + num3].Offset && a.Count == o[num2 + num3].Count
+						using (List<ReadParam>.Enumerator enumerator = (from a in paramList
+						where a.FuncCode == paramList[start + index].FuncCode && a.RegType == paramList[start + index].RegType && a.Offset == paramList[start + index].Offset && a.Count == paramList[start + index].Count
 						select a).ToList<ReadParam>().GetEnumerator())
 						{
 							if (enumerator.MoveNext())
 							{
 								ReadParam current = enumerator.Current;
-								bool flag = false;
-								if (o.IndexOf(current) >= num2 + num3)
+								bool isFirst = false;
+								if (paramList.IndexOf(current) >= start + index)
 								{
-									flag = true;
+									isFirst = true;
 								}
-								if (!flag)
+								if (!isFirst)
 								{
 									break;
 								}
 							}
 						}
 						Thread.Sleep(20);
-						num3++;
+						index++;
 					}
 					Thread.Sleep(50);
-					num2 += num;
+					start += batchSize;
 				}
 			}
 			catch (Exception)
@@ -780,7 +774,7 @@ namespace MotionController
 			}
 			finally
 			{
-				Monitor.Exit(o);
+				Monitor.Exit(paramList);
 			}
 			result = true;
 			return result;
@@ -796,7 +790,7 @@ namespace MotionController
 			{
 				return false;
 			}
-			int num = 0;
+			int failures = 0;
 			ReadParam readParam = null;
 			lock (this.readParams)
 			{
@@ -809,10 +803,10 @@ namespace MotionController
 			}
 			Modbus.ModbusResult modbusResult = Modbus.ModbusResult.Ok;
 			DataBuffer values = null;
-			int num2 = 0;
-			// Up to 5 attempts. After 4 consecutive failures (num reaches 4), the next pass marks
+			int attempts = 0;
+			// Up to 5 attempts. After 4 consecutive failures (failures reaches 4), the next pass marks
 			// the device offline and clears every read and write queue.
-			while (num2 < 5)
+			while (attempts < 5)
 			{
 				if (readParam.FuncCode == ModbusFuncCode.ReadCoil)
 				{
@@ -828,9 +822,9 @@ namespace MotionController
 				}
 				else if (readParam.FuncCode == ModbusFuncCode.ReadInputReg)
 				{
-					RegBuffer regBuffer2 = RegBuffer.Create(readParam.Count);
-					modbusResult = this.ReadRegs(regBuffer2, ModbusFuncCode.ReadInputReg, readParam.Offset);
-					values = regBuffer2;
+					RegBuffer inputRegBuffer = RegBuffer.Create(readParam.Count);
+					modbusResult = this.ReadRegs(inputRegBuffer, ModbusFuncCode.ReadInputReg, readParam.Offset);
+					values = inputRegBuffer;
 				}
 				// Run is set and reported only on a transition into Run, not on every successful
 				// read.
@@ -845,7 +839,7 @@ namespace MotionController
 					this.SetStatus(MotionDevice.Status.Run);
 					break;
 				}
-				else if (num == 4)
+				else if (failures == 4)
 				{
 					if (MotionDevice.Status.OffLine.Equals(this.curStatus))
 					{
@@ -873,8 +867,8 @@ namespace MotionController
 				}
 				else
 				{
-					num++;
-					num2++;
+					failures++;
+					attempts++;
 				}
 			}
 			return true;
@@ -897,9 +891,9 @@ namespace MotionController
 						WriteParam writeParam = this.writeQueue.Dequeue();
 						if (writeParam.FuncCode == ModbusFuncCode.WriteSingleCoil && writeParam.CoilBuffer != null)
 						{
-							bool b = BitArrayUtility.Get(writeParam.CoilBuffer, 0);
+							bool coil = BitArrayUtility.Get(writeParam.CoilBuffer, 0);
 							// BitConverter.GetBytes(bool) yields a single byte of 1 or 0.
-							modbusResult = this.communicate.WriteCoil(this.StationID, writeParam.Offset, BitConverter.GetBytes(b)[0]);
+							modbusResult = this.communicate.WriteCoil(this.StationID, writeParam.Offset, BitConverter.GetBytes(coil)[0]);
 						}
 						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulCoils && writeParam.CoilBuffer != null)
 						{
@@ -907,13 +901,13 @@ namespace MotionController
 						}
 						else if (writeParam.FuncCode == ModbusFuncCode.WriteSingleReg && writeParam.WordBuffer != null)
 						{
-							ushort v = writeParam.WordBuffer[0];
-							modbusResult = this.communicate.WriteReg(this.StationID, writeParam.Offset, v);
+							ushort reg = writeParam.WordBuffer[0];
+							modbusResult = this.communicate.WriteReg(this.StationID, writeParam.Offset, reg);
 						}
 						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.WordBuffer != null)
 						{
-							ushort[] datas = writeParam.WordBuffer;
-							modbusResult = this.communicate.WriteRegs(this.StationID, writeParam.Offset, datas.Length, datas);
+							ushort[] regs = writeParam.WordBuffer;
+							modbusResult = this.communicate.WriteRegs(this.StationID, writeParam.Offset, regs.Length, regs);
 						}
 						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.CoilBuffer != null)
 						{
@@ -949,7 +943,7 @@ namespace MotionController
 			{
 				Monitor.Exit(this.writeQueue);
 			}
-			int num = 0;
+			int passes = 0;
 			// Shift reads are re-armed before each read pass by clearing their action flags.
 			lock (this.shiftReadParams)
 			{
@@ -958,13 +952,13 @@ namespace MotionController
 					shiftReadParam.ActionFlag = false;
 				}
 			}
-			while (num < 1)
+			while (passes < 1)
 			{
 				if (!this.ReadParamsBatch(this.readParams))
 				{
 					return false;
 				}
-				num++;
+				passes++;
 			}
 			return true;
 		}
@@ -986,8 +980,8 @@ namespace MotionController
 						WriteParam writeParam = this.writeQueue.Dequeue();
 						if (writeParam.FuncCode == ModbusFuncCode.WriteSingleCoil && writeParam.CoilBuffer != null)
 						{
-							bool b = BitArrayUtility.Get(writeParam.CoilBuffer, 0);
-							modbusResult = this.communicate.WriteCoil(this.StationID, writeParam.Offset, BitConverter.GetBytes(b)[0]);
+							bool coil = BitArrayUtility.Get(writeParam.CoilBuffer, 0);
+							modbusResult = this.communicate.WriteCoil(this.StationID, writeParam.Offset, BitConverter.GetBytes(coil)[0]);
 						}
 						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulCoils && writeParam.CoilBuffer != null)
 						{
@@ -995,13 +989,13 @@ namespace MotionController
 						}
 						else if (writeParam.FuncCode == ModbusFuncCode.WriteSingleReg && writeParam.WordBuffer != null)
 						{
-							ushort v = writeParam.WordBuffer[0];
-							modbusResult = this.communicate.WriteReg(this.StationID, writeParam.Offset, v);
+							ushort reg = writeParam.WordBuffer[0];
+							modbusResult = this.communicate.WriteReg(this.StationID, writeParam.Offset, reg);
 						}
 						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.WordBuffer != null)
 						{
-							ushort[] datas = writeParam.WordBuffer;
-							modbusResult = this.communicate.WriteRegs(this.StationID, writeParam.Offset, datas.Length, datas);
+							ushort[] regs = writeParam.WordBuffer;
+							modbusResult = this.communicate.WriteRegs(this.StationID, writeParam.Offset, regs.Length, regs);
 						}
 						else if (writeParam.FuncCode == ModbusFuncCode.WriteMulRegs && writeParam.CoilBuffer != null)
 						{
@@ -1020,7 +1014,7 @@ namespace MotionController
 									this.ReportMsg(this.curStatus);
 								}
 							}
-							catch (Exception ex)
+							catch (Exception)
 							{
 								this.curStatus = MotionDevice.Status.None;
 								result = false;
@@ -1038,7 +1032,7 @@ namespace MotionController
 			{
 				Monitor.Exit(this.writeQueue);
 			}
-			int num = 0;
+			int passes = 0;
 			lock (this.shiftReadParams)
 			{
 				foreach (ShiftReadParam shiftReadParam in this.shiftReadParams)
@@ -1046,13 +1040,13 @@ namespace MotionController
 					shiftReadParam.ActionFlag = false;
 				}
 			}
-			while (num < 1)
+			while (passes < 1)
 			{
 				if (!this.ReadParamsBatch(this.readParams))
 				{
 					return false;
 				}
-				num++;
+				passes++;
 			}
 			return true;
 		}
@@ -1061,11 +1055,11 @@ namespace MotionController
 		/// Polls once a second until cancellation or Stop status. monitorRunning is cleared on exit
 		/// so Run can start a new worker.
 		/// </summary>
-		private void MonitorDoWork(object o, DoWorkEventArgs u)
+		private void MonitorDoWork(object sender, DoWorkEventArgs e)
 		{
-			if (o is CommuWorker)
+			if (sender is CommuWorker)
 			{
-				while (!(o as CommuWorker).CancellationPending)
+				while (!(sender as CommuWorker).CancellationPending)
 				{
 					MotionDevice.Status status = this.GetCurStatus();
 					if (MotionDevice.Status.Stop.Equals(status))
@@ -1084,7 +1078,7 @@ namespace MotionController
 								this.ReportMsg(this.curStatus);
 							}
 						}
-						catch (Exception ex)
+						catch (Exception)
 						{
 							this.curStatus = MotionDevice.Status.None;
 						}
@@ -1165,18 +1159,18 @@ namespace MotionController
 		/// Stop is never reported. If ReportMsg is unassigned or throws, the exception is caught
 		/// and the status falls back to None.
 		/// </summary>
-		private bool SetStatus(MotionDevice.Status o)
+		private bool SetStatus(MotionDevice.Status status)
 		{
 			try
 			{
 				Monitor.Enter(this.statusLock);
-				this.curStatus = o;
+				this.curStatus = status;
 				if (!MotionDevice.Status.Stop.Equals(this.curStatus))
 				{
 					this.ReportMsg(this.curStatus);
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				this.curStatus = MotionDevice.Status.None;
 				return false;
@@ -1222,10 +1216,10 @@ namespace MotionController
 			{
 				return -1;
 			}
-			int num = offset;
-			while (num >= 0 && Monitor.TryEnter(this.registersLock))
+			int triesLeft = offset;
+			while (triesLeft >= 0 && Monitor.TryEnter(this.registersLock))
 			{
-				num--;
+				triesLeft--;
 				if (!this.registers.ContainsKey(regType))
 				{
 					Monitor.Exit(this.registersLock);
@@ -1270,13 +1264,13 @@ namespace MotionController
 		/// Accepts hex with or without a lowercase "0x" prefix; for example, "0x1A" and "1A" both
 		/// give 26. Invalid text throws, which LoadRegisters turns into a null map.
 		/// </summary>
-		private int ParseHex(string a)
+		private int ParseHex(string text)
 		{
-			if (a.StartsWith("0x"))
+			if (text.StartsWith("0x"))
 			{
-				a = a.Substring(2);
+				text = text.Substring(2);
 			}
-			return int.Parse(a, NumberStyles.HexNumber);
+			return int.Parse(text, NumberStyles.HexNumber);
 		}
 
 		/// <summary>
@@ -1285,11 +1279,11 @@ namespace MotionController
 		/// </summary>
 		public ModbusResult ReadID()
 		{
-			byte[] array = new byte[2];
+			byte[] id = new byte[2];
 			ModbusResult result;
-			if (ModbusResult.Ok == (result = this.communicate.ReadUniqueID(this.StationID, ref array)))
+			if (ModbusResult.Ok == (result = this.communicate.ReadUniqueID(this.StationID, ref id)))
 			{
-				this.UniqueID = this.StationID * 256 + array[0];
+				this.UniqueID = this.StationID * 256 + id[0];
 			}
 			return result;
 		}
@@ -1331,10 +1325,10 @@ namespace MotionController
 			if (this.registers.ContainsKey(regType))
 			{
 				Register register = this.registers[regType];
-				int num = register.GetRegFormatAddress(add);
-				if (num > 0)
+				int formatAddress = register.GetRegFormatAddress(add);
+				if (formatAddress > 0)
 				{
-					add = num;
+					add = formatAddress;
 				}
 				Monitor.Exit(this.registersLock);
 				return register.Name + "_" + add.ToString("X4");
@@ -1360,16 +1354,16 @@ namespace MotionController
 			{
 				return false;
 			}
-			int num = name.LastIndexOf("_");
-			string text = name.Substring(0, num);
-			string text2 = name.Substring(num + 1);
-			if (!int.TryParse(text2, NumberStyles.HexNumber, null, out address))
+			int split = name.LastIndexOf("_");
+			string regName = name.Substring(0, split);
+			string addressText = name.Substring(split + 1);
+			if (!int.TryParse(addressText, NumberStyles.HexNumber, null, out address))
 			{
 				return false;
 			}
 			Monitor.Enter(this.registersLock);
 			foreach (KeyValuePair<RegType, Register> keyValuePair in (from a in this.registers
-			where a.Value.Name.Equals(text)
+			where a.Value.Name.Equals(regName)
 			select a).ToList<KeyValuePair<RegType, Register>>())
 			{
 				regType = keyValuePair.Key;
@@ -1405,12 +1399,12 @@ namespace MotionController
 
 		public ModbusResult ReadUniqueID(ref byte[] id)
 		{
-			byte[] array = new byte[2];
+			byte[] bytes = new byte[2];
 			ModbusResult result;
-			if (ModbusResult.Ok == (result = this.communicate.ReadUniqueID(this.StationID, ref array)))
+			if (ModbusResult.Ok == (result = this.communicate.ReadUniqueID(this.StationID, ref bytes)))
 			{
-				this.UniqueID = this.StationID * 256 + array[0];
-				id = array;
+				this.UniqueID = this.StationID * 256 + bytes[0];
+				id = bytes;
 			}
 			return result;
 		}
@@ -1431,27 +1425,25 @@ namespace MotionController
 		/// </summary>
 		public ModbusResult ReadCoils(int stationID, RegType reg, int offset, int coilCount, ref byte[] coils)
 		{
-			int num = 0;
-			int num2 = num + coilCount;
-			byte[] array;
-			if (num2 % 8 > 0)
+			byte[] bytes;
+			if (coilCount % byte_bits > 0)
 			{
-				array = new byte[num2 / 8 + 1];
+				bytes = new byte[coilCount / byte_bits + 1];
 			}
 			else
 			{
-				array = new byte[num2 / 8];
+				bytes = new byte[coilCount / byte_bits];
 			}
-			ModbusResult result = this.communicate.ReadCoils(stationID, offset - num, num2, ref array);
+			ModbusResult result = this.communicate.ReadCoils(stationID, offset, coilCount, ref bytes);
 			if (ModbusResult.Ok == result)
 			{
-				Array.Copy(array, num / 8, coils, 0, array.Length - num / 8);
-				BitArray w = new BitArray(new byte[] { array[array.Length - 1] });
-				w.Length = num2 % 8;
-				int num3 = num + (array.Length - num / 8 - 1) * 8;
-				for (int i = 0; i < w.Length; i++)
+				Array.Copy(bytes, coils, bytes.Length);
+				BitArray lastBits = new BitArray(new byte[] { bytes[bytes.Length - 1] });
+				lastBits.Length = coilCount % byte_bits;
+				int lastStart = (bytes.Length - 1) * byte_bits;
+				for (int i = 0; i < lastBits.Length; i++)
 				{
-					BitArrayUtility.Set(ref coils, num3 + i, w[i]);
+					BitArrayUtility.Set(ref coils, lastStart + i, lastBits[i]);
 				}
 			}
 			return result;
@@ -1459,31 +1451,29 @@ namespace MotionController
 
 		public ModbusResult ReadCoils(int stationID, RegType reg, int offset, int coilCount, ref BitArray coils)
 		{
-			int num = 0;
-			int num2 = num + coilCount;
-			byte[] array;
-			if (num2 % 8 > 0)
+			byte[] bytes;
+			if (coilCount % byte_bits > 0)
 			{
-				array = new byte[num2 / 8 + 1];
+				bytes = new byte[coilCount / byte_bits + 1];
 			}
 			else
 			{
-				array = new byte[num2 / 8];
+				bytes = new byte[coilCount / byte_bits];
 			}
-			ModbusResult result = this.communicate.ReadCoils(stationID, offset - num, num2, ref array);
+			ModbusResult result = this.communicate.ReadCoils(stationID, offset, coilCount, ref bytes);
 			if (ModbusResult.Ok == result)
 			{
-				BitArray readBits = new BitArray(array);
+				BitArray readBits = new BitArray(bytes);
 				for (int j = 0; j < readBits.Length && j < coils.Length; j++)
 				{
 					coils[j] = readBits[j];
 				}
-				BitArray w = new BitArray(new byte[] { array[array.Length - 1] });
-				w.Length = num2 % 8;
-				int length = num + (array.Length - num / 8 - 1) * 8;
-				for (int i = 0; i < w.Length; i++)
+				BitArray lastBits = new BitArray(new byte[] { bytes[bytes.Length - 1] });
+				lastBits.Length = coilCount % byte_bits;
+				int lastStart = (bytes.Length - 1) * byte_bits;
+				for (int i = 0; i < lastBits.Length; i++)
 				{
-					coils.Set(length + i, w[i]);
+					coils.Set(lastStart + i, lastBits[i]);
 				}
 			}
 			return result;
@@ -1518,32 +1508,32 @@ namespace MotionController
 		/// first or last byte keep their current state when the block is written back.
 		/// If that read fails, nothing is written and its result is returned.
 		/// </summary>
-		public ModbusResult WriteCoils(int stationID, RegType reg, int offset, int num, BitArray coils)
+		public ModbusResult WriteCoils(int stationID, RegType reg, int offset, int coilNum, BitArray coils)
 		{
-			int num2 = offset % 8;
-			int num3 = num2 + num;
-			byte[] array;
-			if (num3 % 8 > 0)
+			int shift = offset % byte_bits;
+			int readCount = shift + coilNum;
+			byte[] bytes;
+			if (readCount % byte_bits > 0)
 			{
-				array = new byte[num3 / 8 + 1];
+				bytes = new byte[readCount / byte_bits + 1];
 			}
 			else
 			{
-				array = new byte[num3 / 8];
+				bytes = new byte[readCount / byte_bits];
 			}
-			ModbusResult result = this.communicate.ReadCoils(stationID, offset - num2, num3, ref array);
+			ModbusResult result = this.communicate.ReadCoils(stationID, offset - shift, readCount, ref bytes);
 			if (ModbusResult.Ok != result)
 			{
 				return result;
 			}
-			BitArray w = new BitArray(array);
-			for (int i = 0; i < num; i++)
+			BitArray bits = new BitArray(bytes);
+			for (int i = 0; i < coilNum; i++)
 			{
-				w.Set(num2 + i, coils[i]);
+				bits.Set(shift + i, coils[i]);
 			}
-			byte[] array2 = new byte[(w.Count + 7) / 8];
-			w.CopyTo(array2, 0);
-			return this.communicate.WriteCoils(stationID, offset - num2, num3, array2);
+			byte[] packed = new byte[(bits.Count + byte_bits - 1) / byte_bits];
+			bits.CopyTo(packed, 0);
+			return this.communicate.WriteCoils(stationID, offset - shift, readCount, packed);
 		}
 
 		public ModbusResult WriteCoils(int stationID, RegType reg, int offset, int coilNum, byte[] coils)
@@ -1579,7 +1569,7 @@ namespace MotionController
 			}
 			// The image must be exactly GetFileSize words, at 2 bytes per word, or nothing is
 			// sent.
-			if (FileBuf.Length != CFirmware.GetFileSize(FileNum) * 2)
+			if (FileBuf.Length != CFirmware.GetFileSize(FileNum) * Helper.word_bytes)
 			{
 				return ModbusResult.Err;
 			}
@@ -1615,9 +1605,9 @@ namespace MotionController
 		public ModbusResult SetEncryptKey()
 		{
 			// The key is the two bytes of the unique ID, written back as the cipher.
-			byte[] array = new byte[2];
-			ModbusResult result = this.communicate.ReadUniqueID(this.StationID, ref array);
-			return result == ModbusResult.Ok ? this.communicate.WriteCipher(this.StationID, array) : result;
+			byte[] key = new byte[2];
+			ModbusResult result = this.communicate.ReadUniqueID(this.StationID, ref key);
+			return result == ModbusResult.Ok ? this.communicate.WriteCipher(this.StationID, key) : result;
 		}
 
 		/// <summary>
@@ -1626,12 +1616,12 @@ namespace MotionController
 		/// </summary>
 		public ushort GetEncryptKey()
 		{
-			byte[] array = new byte[2];
-			ModbusResult modbusResult = this.communicate.ReadUniqueID(this.StationID, ref array);
+			byte[] key = new byte[2];
+			ModbusResult modbusResult = this.communicate.ReadUniqueID(this.StationID, ref key);
 			ushort result;
 			if (modbusResult == ModbusResult.Ok)
 			{
-				result = BitConverter.ToUInt16(array, 0);
+				result = BitConverter.ToUInt16(key, 0);
 			}
 			else
 			{
@@ -1682,12 +1672,12 @@ namespace MotionController
 			{
 				return false;
 			}
-			int num = 0;
+			int source = 0;
 			for (int i = offset; i < this.dataBuffer.Length; i++)
 			{
-				this.dataBuffer[i] = buffers[num];
-				num++;
-				if (num >= count)
+				this.dataBuffer[i] = buffers[source];
+				source++;
+				if (source >= count)
 				{
 					return true;
 				}
