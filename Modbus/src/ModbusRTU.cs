@@ -15,7 +15,6 @@ namespace Modbus
         /// another caller's traffic.
         /// </summary>
         private object m_portLocker;
-        private int m_ReceiveTimeOut;
 
         /// <summary>
         /// Modbus RTU frames end with a 2-byte CRC, so every frame length includes these two bytes
