@@ -33,9 +33,9 @@ namespace MotionController {
         private WriteParam() {
         }
 
-        private static WriteParam Create(Modbus.ModbusFuncCode funCode, RegType regType, int address, int count) {
+        private static WriteParam Create(Modbus.ModbusFuncCode funcCode, RegType regType, int address, int count) {
             var param = new WriteParam();
-            param.FuncCode = funCode;
+            param.FuncCode = funcCode;
             param.RegType = regType;
             param.Offset = address;
             param.Count = count;
