@@ -12,24 +12,24 @@ namespace Modbus
         /// <summary>
         /// This event starts unsignaled and is created with the instance.
         /// </summary>
-        private ManualResetEvent monitor_ = new ManualResetEvent(false);
-        public ManualResetEvent ManualReset { get { return monitor_; } }
+        private ManualResetEvent manualReset_ = new ManualResetEvent(false);
+        public ManualResetEvent ManualReset { get { return manualReset_; } }
 
         /// <summary>
         /// The cancel state lives apart from the event, so setting it does not signal any waiter.
         /// </summary>
-        private bool isCancelld_ = false;
-        public void TryCancelled() { isCancelld_ = true; }
-        public void UnTryCancelled() { isCancelld_ = false; }
+        private bool isCancelled_ = false;
+        public void TryCancelled() { isCancelled_ = true; }
+        public void UnTryCancelled() { isCancelled_ = false; }
 
         #endregion
 
 
 
 
-        public void Reinit() { isCancelld_ = false; monitor_.Reset(); }
+        public void Reinit() { isCancelled_ = false; manualReset_.Reset(); }
 
-        public void Cancelled() { isCancelld_ = true; monitor_.Set(); }
-        public bool IsCancelled() { return isCancelld_; }
+        public void Cancelled() { isCancelled_ = true; manualReset_.Set(); }
+        public bool IsCancelled() { return isCancelled_; }
     }
 }
