@@ -28,7 +28,7 @@ namespace Modbus {
         public static int MakeInt(byte[] buffer, int offset) { return (int)MakeUint(buffer, offset); }
         public static string MakeStringOfAscii(byte[] buffer, int offset, int len) { return System.Text.Encoding.ASCII.GetString(buffer, offset, len); }
         public static string MakeStringOfUnicode(byte[] buffer, int offset, int len) { return System.Text.Encoding.BigEndianUnicode.GetString(buffer, offset, len); }
-        public static uint MakeUint(byte[] buffer, int offset) { return MakeDWord(MakeUShort(buffer, offset), MakeUShort(buffer, offset + 2)); }
+        public static uint MakeUint(byte[] buffer, int offset) { return MakeDWord(MakeUShort(buffer, offset), MakeUShort(buffer, offset + word_bytes)); }
         public static ushort MakeUShort(byte[] buffer, int offset) { return MakeWord(buffer[offset], buffer[offset + 1]); }
         public static short MakeShort(byte[] buffer, int offset) { return (short)MakeUShort(buffer, offset); }
         /// <summary>
@@ -37,7 +37,7 @@ namespace Modbus {
         /// </summary>
         public static void toBuffer(byte[] buffer, int offset, ushort v) { buffer[offset] = HiByte(v); buffer[offset + 1] = LoByte(v); }
         public static void toBuffer(byte[] buffer, int offset, int v) { toBuffer(buffer, offset, (uint)v); }
-        public static void toBuffer(byte[] buffer, int offset, uint v) { toBuffer(buffer, offset, HiWord(v)); toBuffer(buffer, offset + 2, LoWord(v)); }
+        public static void toBuffer(byte[] buffer, int offset, uint v) { toBuffer(buffer, offset, HiWord(v)); toBuffer(buffer, offset + word_bytes, LoWord(v)); }
         public static int Dec2Oct(int v) { return ToDigits(v, 8); }
         public static int Oct2Dec(int v) { return FromDigits(v, 8); }
         public static int Dec2Hex(int v) { return ToDigits(v, 16); }

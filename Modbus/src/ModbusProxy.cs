@@ -44,11 +44,11 @@ namespace Modbus {
         }
 
         public void write(byte[] buf, ref int index, byte v) { buf[index++] = v; }
-        public void write(byte[] buf, ref int index, ushort v) { Helper.toBuffer(buf, index, v); index += 2; }
+        public void write(byte[] buf, ref int index, ushort v) { Helper.toBuffer(buf, index, v); index += Helper.word_bytes; }
         public void writeByte(byte[] buf, ref int index, int v) { write(buf, ref index, (byte)v); }
         public void writeWord(byte[] buf, ref int index, int v) { write(buf, ref index, (ushort)v); }
         public byte readByte(byte[] buf, ref int index) { return buf[index++]; }
-        public ushort readWord(byte[] buf, ref int index) { index += 2; return Helper.MakeUShort(buf, index - 2); }
+        public ushort readWord(byte[] buf, ref int index) { index += Helper.word_bytes; return Helper.MakeUShort(buf, index - Helper.word_bytes); }
         public void write(byte[] buf, ref int index, byte[] datas, int offset, int len) { Array.Copy(datas, offset, buf, index, len); index += len; }
         /// <summary>
         /// Writes the serial-frame CRC after the bytes already placed before index, so it must be
@@ -242,7 +242,7 @@ namespace Modbus {
         /// Writes at most 123 registers from regs starting at offset.
         /// </summary>
         public ModbusResult FillWriteRegs(byte[] sendBufs, ref int sendIndex, int maxBufIndex, int address, int regNum, ushort[] regs, int offset, out int recvBufLen, out int writeRegs) {
-            writeRegs = Math.Min(regNum, Math.Min(123, (maxBufIndex - sendIndex - 6) / 2));
+            writeRegs = Math.Min(regNum, Math.Min(123, (maxBufIndex - sendIndex - 6) / Helper.word_bytes));
             recvBufLen = sendIndex + 5;
             if (!ValidateAddress(writeRegs, 123, 1, 0) || !ValidateAddress(address, 0xFFFF, 0, writeRegs - 1)) {
                 return ModbusResult.Err;
@@ -250,7 +250,7 @@ namespace Modbus {
             writeByte(sendBufs, ref sendIndex, (byte)ModbusFuncCode.WriteMulRegs);
             writeWord(sendBufs, ref sendIndex, address);
             writeWord(sendBufs, ref sendIndex, writeRegs);
-            writeByte(sendBufs, ref sendIndex, writeRegs * 2);
+            writeByte(sendBufs, ref sendIndex, writeRegs * Helper.word_bytes);
             for (int i = 0; i < writeRegs; i++) {
                 write(sendBufs, ref sendIndex, regs[offset + i]);
             }
@@ -292,8 +292,8 @@ namespace Modbus {
         /// Reads at most 125 registers with funcCode (03 holding or 04 input registers).
         /// </summary>
         public ModbusResult FillReadRegs(ModbusFuncCode funcCode, byte[] sendBufs, ref int sendIndex, int maxBufIndex, int address, int regNum, out int recvBufLen, out int readRegs) {
-            readRegs = Math.Min(regNum, Math.Min(125, (maxBufIndex - sendIndex - 2) / 2));
-            recvBufLen = sendIndex + 2 + readRegs * 2;
+            readRegs = Math.Min(regNum, Math.Min(125, (maxBufIndex - sendIndex - 2) / Helper.word_bytes));
+            recvBufLen = sendIndex + 2 + readRegs * Helper.word_bytes;
             if (!ValidateAddress(readRegs, 125, 1, 0) || !ValidateAddress(address, 0xFFFF, 0, readRegs - 1)) {
                 return ModbusResult.Err;
             }
@@ -303,7 +303,7 @@ namespace Modbus {
             return ModbusResult.Ok;
         }
         public ModbusResult TransReadRegs(ModbusFuncCode funcCode, byte[] recvBufs, ref int recvIndex, int regNum, ref ushort[] regs, int offset) {
-            ModbusResult result = ReadByteCount(recvBufs, ref recvIndex, funcCode, regNum * 2);
+            ModbusResult result = ReadByteCount(recvBufs, ref recvIndex, funcCode, regNum * Helper.word_bytes);
             if (result != ModbusResult.Ok) {
                 return result;
             }
@@ -319,15 +319,15 @@ namespace Modbus {
         /// Byte form: the registers' bytes as they came (high byte first) go to regs at byte offset.
         /// </summary>
         public ModbusResult TransReadRegs(ModbusFuncCode funcCode, byte[] recvBufs, ref int recvIndex, int regNum, ref byte[] regs, int offset) {
-            ModbusResult result = ReadByteCount(recvBufs, ref recvIndex, funcCode, regNum * 2);
+            ModbusResult result = ReadByteCount(recvBufs, ref recvIndex, funcCode, regNum * Helper.word_bytes);
             if (result != ModbusResult.Ok) {
                 return result;
             }
-            if (regs == null || regs.Length < offset + regNum * 2) {
-                Array.Resize(ref regs, offset + regNum * 2);
+            if (regs == null || regs.Length < offset + regNum * Helper.word_bytes) {
+                Array.Resize(ref regs, offset + regNum * Helper.word_bytes);
             }
-            Array.Copy(recvBufs, recvIndex, regs, offset, regNum * 2);
-            recvIndex += regNum * 2;
+            Array.Copy(recvBufs, recvIndex, regs, offset, regNum * Helper.word_bytes);
+            recvIndex += regNum * Helper.word_bytes;
             return ModbusResult.Ok;
         }
         /// <summary>
@@ -382,7 +382,7 @@ namespace Modbus {
             while (coilIndex < coils.Length && recvIndex + 1 <= end) {
                 coils[coilIndex++] = readByte(recvBufs, ref recvIndex);
             }
-            while (regIndex < regs.Length && recvIndex + 2 <= end) {
+            while (regIndex < regs.Length && recvIndex + Helper.word_bytes <= end) {
                 regs[regIndex++] = readWord(recvBufs, ref recvIndex);
             }
             while (dregIndex < dregs.Length && recvIndex + 4 <= end) {
@@ -396,9 +396,9 @@ namespace Modbus {
         /// bytes]. Records are 16-bit words, at most Export_Encry_Len bytes a request.
         /// </summary>
         public ModbusResult FillReadFileRecord(byte[] sendBufs, ref int sendIndex, int maxBufIndex, int fileNumber, int recordNumber, int maxReadLen, out int recvBufLen) {
-            int words = (Math.Min(maxReadLen, Export_Encry_Len) + 1) / 2;
-            recvBufLen = sendIndex + 4 + words * 2;
-            if (!ValidateAddress(words, Export_Encry_Len / 2, 1, 0) || !ValidateFile(fileNumber, recordNumber, words)) {
+            int words = (Math.Min(maxReadLen, Export_Encry_Len) + Helper.word_bytes - 1) / Helper.word_bytes;
+            recvBufLen = sendIndex + 4 + words * Helper.word_bytes;
+            if (!ValidateAddress(words, Export_Encry_Len / Helper.word_bytes, 1, 0) || !ValidateFile(fileNumber, recordNumber, words)) {
                 return ModbusResult.Err;
             }
             writeByte(sendBufs, ref sendIndex, (byte)ModbusFuncCode.ReadFile);
@@ -450,12 +450,12 @@ namespace Modbus {
         /// </summary>
         public ModbusResult FillWriteFileRecord(byte[] sendBufs, ref int sendIndex, int maxBufIndex, int fileNumber, int recordNumber, byte[] fileBufs, int fileOffset, out int recvBufLen, bool encrypt, int key) {
             int len = Math.Min(Math.Min(Export_Encry_Len, fileBufs.Length - fileOffset), maxBufIndex - sendIndex - 9);
-            int words = (len + 1) / 2;
-            recvBufLen = sendIndex + 9 + words * 2;
+            int words = (len + Helper.word_bytes - 1) / Helper.word_bytes;
+            recvBufLen = sendIndex + 9 + words * Helper.word_bytes;
             if (len <= 0 || !ValidateFile(fileNumber, recordNumber, words)) {
                 return ModbusResult.Err;
             }
-            byte[] data = new byte[words * 2];
+            byte[] data = new byte[words * Helper.word_bytes];
             Array.Copy(fileBufs, fileOffset, data, 0, len);
             if (encrypt) {
                 Encrypt(data, key);
@@ -476,7 +476,7 @@ namespace Modbus {
             if (readByte(recvBufs, ref recvIndex) != File_Reference_Type || readWord(recvBufs, ref recvIndex) != fileNumber || readWord(recvBufs, ref recvIndex) != recordNumber) {
                 return ModbusResult.Err;
             }
-            int len = readWord(recvBufs, ref recvIndex) * 2;
+            int len = readWord(recvBufs, ref recvIndex) * Helper.word_bytes;
             if (count != len + 7 || recvIndex + len > maxBufIndex) {
                 return ModbusResult.Err;
             }

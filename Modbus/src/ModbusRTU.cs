@@ -341,7 +341,7 @@ namespace Modbus
                 }
                 int sendLen = 0, recvLen;
                 m_modbusProxy.writeByte(sendBuf, ref sendLen, stationID);
-                ModbusResult result = m_modbusProxy.FillReadFileRecord(sendBuf, ref sendLen, MaxBufSize - Crc_Len, FileID, done / 2, FileBuf.Length - done, out recvLen);
+                ModbusResult result = m_modbusProxy.FillReadFileRecord(sendBuf, ref sendLen, MaxBufSize - Crc_Len, FileID, done / Helper.word_bytes, FileBuf.Length - done, out recvLen);
                 if (result == ModbusResult.Ok)
                 {
                     result = ReadFileS(stationID, sendBuf, sendLen, recvBuf, recvLen, out len, ref FileBuf, done, encrypt, key);
@@ -363,7 +363,7 @@ namespace Modbus
         {
             writtenLen = 0;
             int len = 0;
-            ModbusResult result = Request(stationID, sendBuf, recvBuf, (byte[] s, ref int i, out int r) => m_modbusProxy.FillWriteFileRecord(s, ref i, sendSize, fileNum, fileOffset / 2, fileBuf, fileOffset, out r, encrypt, key), (byte[] b, ref int i) => m_modbusProxy.TransWriteFileRecord(b, ref i, recvSize, fileNum, fileOffset / 2, out len));
+            ModbusResult result = Request(stationID, sendBuf, recvBuf, (byte[] s, ref int i, out int r) => m_modbusProxy.FillWriteFileRecord(s, ref i, sendSize, fileNum, fileOffset / Helper.word_bytes, fileBuf, fileOffset, out r, encrypt, key), (byte[] b, ref int i) => m_modbusProxy.TransWriteFileRecord(b, ref i, recvSize, fileNum, fileOffset / Helper.word_bytes, out len));
             writtenLen = len;
             return result;
         }

@@ -373,7 +373,7 @@ namespace Modbus
                 }
                 int sendLen = 0, recvLen;
                 _proxy.InitMBAPHead(sendBuf, ref sendLen, stationID);
-                ModbusResult result = _proxy.FillReadFileRecord(sendBuf, ref sendLen, MaxBufSize, FileID, done / 2, FileBuf.Length - done, out recvLen);
+                ModbusResult result = _proxy.FillReadFileRecord(sendBuf, ref sendLen, MaxBufSize, FileID, done / Helper.word_bytes, FileBuf.Length - done, out recvLen);
                 if (result == ModbusResult.Ok)
                 {
                     result = ReadFileS(stationID, sendBuf, sendLen, recvBuf, recvLen, ref FileBuf, done, out len, encrypt, key);
@@ -394,7 +394,7 @@ namespace Modbus
         {
             writtenLen = 0;
             int len = 0;
-            ModbusResult result = Request(stationID, sendBuf, recvBuf, (byte[] s, ref int i, out int r) => _proxy.FillWriteFileRecord(s, ref i, sendSize, fileNum, fileOffset / 2, fileBuf, fileOffset, out r, encrypt, key), (byte[] b, ref int i) => _proxy.TransWriteFileRecord(b, ref i, recvSize, fileNum, fileOffset / 2, out len));
+            ModbusResult result = Request(stationID, sendBuf, recvBuf, (byte[] s, ref int i, out int r) => _proxy.FillWriteFileRecord(s, ref i, sendSize, fileNum, fileOffset / Helper.word_bytes, fileBuf, fileOffset, out r, encrypt, key), (byte[] b, ref int i) => _proxy.TransWriteFileRecord(b, ref i, recvSize, fileNum, fileOffset / Helper.word_bytes, out len));
             writtenLen = len;
             return result;
         }

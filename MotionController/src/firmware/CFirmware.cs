@@ -12,7 +12,7 @@ namespace MotionController.firmware
 			switch (type)
 			{
 				case MODBUS_FILE_TYPE.MODBUS_FILE_PLC_PROP:
-					return Marshal.SizeOf(typeof(PLCProp)) / 2;
+					return Marshal.SizeOf(typeof(PLCProp)) / Modbus.Helper.word_bytes;
 				default:
 					return 0;
 			}
