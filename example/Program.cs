@@ -51,7 +51,7 @@ Console.WriteLine("write M0..M3: " + device.WriteCoils(station, RegType.M, m0, 4
 var coils = new BitArray(4);
 Console.WriteLine("read back: " + device.ReadCoils(station, RegType.M, m0, 4, ref coils) + " " + string.Join(", ", coils.Cast<bool>()));
 
-var prop = new PLCProp { name = "Example PLC", plc_model = 2, x_num = 16, y_num = 16, ReservedBytes = new byte[8], ReservedDwords = new uint[12] };
+var prop = new PLCProp { name = "Example PLC", plc_model = 2, x_num = 16, y_num = 16, ReservedBytes = new byte[PLCProp.PLC_RESERVE_BYTE], ReservedDwords = new uint[4 * PLCProp.PLC_RESERVE_DWORD] };
 byte[] image = prop.save();
 Console.WriteLine("write PLC properties: " + device.WriteFile(station, MODBUS_FILE_TYPE.MODBUS_FILE_PLC_PROP, image, (done, total) => Console.WriteLine($"  {done}/{total} bytes")));
 byte[] back = new byte[image.Length];

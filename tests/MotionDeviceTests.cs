@@ -17,12 +17,12 @@ namespace Tests
         private readonly DeviceSim.Device sim = new DeviceSim.Device { Station = 3 };
         private readonly MotionDevice device = NewDevice();
 
-        public static MotionDevice NewDevice() => new MotionDevice(FunctionXMLParse.XmlHome + "Registers.xml", true);
+        internal static MotionDevice NewDevice() => new MotionDevice(FunctionXMLParse.XmlHome + "Registers.xml", true);
 
         /// <summary>
         /// Joins device to sim over TCP as a program would: ModbusIns, CommuPortParam, OpenPort.
         /// </summary>
-        public static void Connect(MotionDevice device, DeviceSim.Device sim)
+        internal static void Connect(MotionDevice device, DeviceSim.Device sim)
         {
             device.ModbusIns = new ModbusTCP(new NetPort(), new WaitEvent());
             var param = CommuParam.CreateDefault();
@@ -120,7 +120,7 @@ namespace Tests
         [Fact]
         public void PlcPropertiesFileRoundTrip()
         {
-            var prop = new PLCProp { name = "PLC-7", plc_model = 7, x_num = 16, user_prog_size = 123456, ReservedBytes = new byte[8], ReservedDwords = new uint[12] };
+            var prop = new PLCProp { name = "PLC-7", plc_model = 7, x_num = 16, user_prog_size = 123456, ReservedBytes = new byte[PLCProp.PLC_RESERVE_BYTE], ReservedDwords = new uint[4 * PLCProp.PLC_RESERVE_DWORD] };
             byte[] image = prop.save();
             Assert.Equal(ModbusResult.Err, device.WriteFile(3, MODBUS_FILE_TYPE.MODBUS_FILE_PLC_PROP, image.Take(10).ToArray(), null));
             Assert.Equal(ModbusResult.Ok, device.WriteFile(3, MODBUS_FILE_TYPE.MODBUS_FILE_PLC_PROP, image, null));

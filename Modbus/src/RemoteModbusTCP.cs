@@ -20,9 +20,9 @@ namespace Modbus
         /// </summary>
         public ModbusResult RemoteLink(string mac, string user, string password)
         {
-            byte[] text = Encoding.ASCII.GetBytes(mac);
+            byte[] macText = Encoding.ASCII.GetBytes(mac);
             byte[] macBytes = null;
-            ModbusResult result = DataBaseCheck(text, text.Length, ref macBytes, 6);
+            ModbusResult result = DataBaseCheck(macText, macText.Length, ref macBytes, 6);
             if (result != ModbusResult.Ok)
             {
                 return result;
